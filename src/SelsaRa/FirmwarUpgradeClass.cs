@@ -126,6 +126,7 @@ namespace SelsaRa
                         counter_empty_commands = 0;
                         tmpSWT.NeedRestartSensorWindows = true;
                         tmpSWT.deviceSt = SensorWindow.DeviceState.IDLE;
+                        tmpSWT.Enabled = true;          // a disabled window does not close under Mono
                         tmpSWT.Close();
                         return;                     //Exit the function.
                     }

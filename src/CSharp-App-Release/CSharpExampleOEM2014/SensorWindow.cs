@@ -482,6 +482,7 @@ namespace SelsaRa
                 int currentNumOfChar;
                 while (TestSpeedFlag)
                 {
+                    Application.DoEvents();
                     TelnetConn.ParseTelnet(telnetBuffer);
                     currentNumOfChar = telnetBuffer.Length;
                     if (!CountFlag)
@@ -522,6 +523,7 @@ namespace SelsaRa
                     }
 
                 }
+                SpeedTestWindow.Close();
             }
         }
 

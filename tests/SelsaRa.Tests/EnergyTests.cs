@@ -1,0 +1,98 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SelsaRa.Tests
+{
+    public class EnergyTests
+    {
+        private static void AssertEnergiesNear(SensorWindow sw, double energy)
+        {
+            double[] values = TestSupport.Field<double[]>(sw, "StatisticCurrentValueArray").Where(v => v != 0).ToArray();
+            Assert.NotEmpty(values);
+            Assert.All(values, v => Assert.InRange(v, energy * 0.95, energy * 1.05));
+        }
+
+        [Fact]
+        public void PyroBinaryStreamGivesEnergyRateAndMissedPulses()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                var sim = t.StartSimulator("EA", "PY");
+                sim.PulseRate = 20;
+                SensorWindow sw = t.Open(sim);
+                Assert.Equal(4, sim.CS_Mode);
+                Label rate = TestSupport.Find<Label>(sw, "AdditionalData3");
+                Assert.True(TestSupport.Pump(() => rate.Text == "20.00Hz", 5000), rate.Text);
+                sim.SplitNextBlock = true;
+                sim.DropNextPulse = true;
+                Label missed = TestSupport.Find<Label>(sw, "CountMissPulseLabel");
+                Assert.True(TestSupport.Pump(() => missed.Text == "1", 5000));
+                TestSupport.Pump(500);
+                AssertEnergiesNear(sw, 1e-3);
+                Assert.EndsWith("J", TestSupport.Find<Label>(sw, "AveragePrintLabel").Text);
+            }
+        }
+
+        [Fact]
+        public void PyroAsciiStreamGivesEnergyAndMissedPulses()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                var sim = t.StartSimulator("EA", "PY");
+                sim.PulseEnergy = 2e-3;
+                SensorWindow sw = t.Open(sim);
+                TestSupport.Click(sw, "StartCS_mode3_Button_Click");
+                Assert.Equal(3, sim.CS_Mode);
+                Label missed = TestSupport.Find<Label>(sw, "CountMissPulseLabel");
+                TestSupport.Pump(500);
+                sim.DropNextPulse = true;
+                Assert.True(TestSupport.Pump(() => missed.Text == "1", 5000));
+                Assert.Equal("CS3", TestSupport.Find<Label>(sw, "CS_mode_label").Text);
+                AssertEnergiesNear(sw, 2e-3);
+            }
+        }
+
+        [Fact]
+        public void CommandDuringTheStreamIsAnsweredAndTheStreamResumes()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                var sim = t.StartSimulator("EA", "PY");
+                SensorWindow sw = t.Open(sim);
+                TestSupport.Pump(500);
+                TestSupport.Find<TextBox>(sw, "CommandStringTextBox").Text = "SF";
+                TestSupport.Click(sw, "SendCommandButton_Click");
+                Assert.Contains("*1.000E+1", TestSupport.Find<Label>(sw, "CommandReply").Text);
+                Assert.True(TestSupport.Pump(() => sim.CS_Mode == 4, 3000));
+                int pulses = TestSupport.Field<int>(sw, "StatisticArrayPointer");
+                Assert.True(TestSupport.Pump(() => TestSupport.Field<int>(sw, "StatisticArrayPointer") > pulses + 3, 3000));
+            }
+        }
+
+        [Fact]
+        public void ThermalHeadIntegratesAPulse()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                var sim = t.StartSimulator("EA", "TH");
+                sim.PulseEnergy = 2.0;
+                sim.PulseRate = 0.5;
+                SensorWindow sw = t.Open(sim);
+                TestSupport.Click(sw, "SetMeasurementValueButton_Click");
+                Assert.Equal(3, sim.MeasureMode);
+                Label state = TestSupport.Find<Label>(sw, "AdditionalData1");
+                Label value = TestSupport.Find<Label>(sw, "MeasurementValueLabel");
+                List<string> states = new List<string>();
+                Assert.True(TestSupport.Pump(() =>
+                {
+                    if (states.LastOrDefault() != state.Text) states.Add(state.Text);
+                    return value.Text.StartsWith("2.0") || value.Text.StartsWith("1.9");
+                }, 10000), value.Text);
+                Assert.Contains("INTEGRATION", states);
+                Assert.EndsWith("J", value.Text);
+            }
+        }
+    }
+}
