@@ -47,5 +47,21 @@ namespace SelsaRa.Tests
                 Assert.Equal(15, sim.RawRange);
             }
         }
+
+        [Fact]
+        public void ResetClosesTheLinkAndTheReconnectResumesMeasuring()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                var sim = t.StartSimulator("EA", "TH");
+                SensorWindow sw = t.Open(sim);
+                TestSupport.Click(sw, "TestResetButton_Click");
+                int hp = sim.Commands.Count(c => c == "HP");
+                Assert.True(TestSupport.Pump(() => sim.Commands.Count(c => c == "HP") > hp && sw.deviceSt == SensorWindow.DeviceState.Measurement
+                                                   && TestSupport.Field<int>(sw, "StatisticArrayPointer") > 3, 10000));
+                Assert.Contains("RS 8", sim.Commands);
+                Assert.False(sw.IsDisposed);
+            }
+        }
     }
 }
