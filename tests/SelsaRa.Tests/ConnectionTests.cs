@@ -112,7 +112,7 @@ namespace SelsaRa.Tests
             {
                 File.Delete("SelsaRa.ini");
                 MainWindow mw = new MainWindow();
-                Assert.Equal(GlobalFunctions.DefaultBaudRate, mw.MainStartup.BAUDRATE);
+                Assert.Equal(GlobalFunctions.DefaultBaudRate, mw.ComPortClass.baud_rate);
                 string[] nics = mw.NetInterfacesComboBox.Items.Cast<string>().ToArray();
                 MainStartupConfig config = new MainStartupConfig(nics, mw);
                 config.Show();
