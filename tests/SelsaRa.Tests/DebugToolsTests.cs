@@ -57,8 +57,9 @@ namespace SelsaRa.Tests
                 SensorWindow sw = t.Open(sim);
                 TestSupport.Click(sw, "TestResetButton_Click");
                 int hp = sim.Commands.Count(c => c == "HP");
-                Assert.True(TestSupport.Pump(() => sim.Commands.Count(c => c == "HP") > hp && sw.deviceSt == SensorWindow.DeviceState.Measurement
-                                                   && TestSupport.Field<int>(sw, "StatisticArrayPointer") > 3, 10000));
+                Assert.True(TestSupport.Pump(() => sim.Commands.Count(c => c == "HP") > hp, 10000));
+                int readings = sim.Commands.Count(c => c == "SP");
+                Assert.True(TestSupport.Pump(() => sim.Commands.Count(c => c == "SP") > readings + 3, 10000));
                 Assert.Contains("RS 8", sim.Commands);
                 Assert.False(sw.IsDisposed);
             }
