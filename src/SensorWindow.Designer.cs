@@ -381,6 +381,7 @@ namespace SelsaRa
                 else
                 {
                     ShotCounter = 0;
+                    TimerFileFlush.Start();
                     return RenewConnectiontSate.CheckDevice;
                 }
             }

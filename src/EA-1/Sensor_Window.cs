@@ -320,6 +320,7 @@ namespace SelsaRa
                     if (SensorBufferFile != null)
                     { SensorBufferFile.Write(GlobalFunctions.DateTimeString() + "Try Reconnect"); }
                     MeasurementTimerAct(false, 0);
+                    tmpDS = deviceSt;
                     ConnectState = RenewConnectiontSate.TryAutoReconnect;
                     InformationPopMessageStart("Connection problem,\ntry reconnect", true);
                     MeasurementTimerAct(true, LongInterval);
@@ -327,7 +328,6 @@ namespace SelsaRa
 
                 case RenewConnectiontSate.TryAutoReconnect:
                     MeasurementTimerAct(false, 0);
-                    tmpDS = deviceSt;
                     SensorDisconnect(true);
                     ConnectState = ReconnectProcedure();
                     MeasurementTimerAct(true, LongInterval);
@@ -416,7 +416,8 @@ namespace SelsaRa
 
 
                         case DeviceState.Measurement:
-                            if (currentSensor.CurrentUnit == GlobalFunctions.MeasurementUnit.POWER)
+                            if (currentSensor.CurrentUnit == GlobalFunctions.MeasurementUnit.POWER || currentSensor.CurrentUnit == GlobalFunctions.MeasurementUnit.AMPS ||
+                                currentSensor.CurrentUnit == GlobalFunctions.MeasurementUnit.RAW)
                             {
                                 LongInterval = 0;
                                 ReadMeasurementPowerProcedure(LongInterval);
@@ -743,7 +744,7 @@ namespace SelsaRa
                             }
                             IsPyroThermalFlag = ((OSMP_STR[OSMP_STR_len].Contains("1")) ? true : false);
                             if (IsPyroThermalFlag ==false) return;
-                            AdditionalData1.Text = TriggerLvl_dBm.ToString("0.00°C");
+                            AdditionalData1.Text = T_IN_Current.ToString("0.00°C");
                             AdditionalData2.Text = T_OUT_Current.ToString("0.00°C");
                             AdditionalData3.Text = FLOW_Current.ToString("0.00 l/m");
 
@@ -780,7 +781,7 @@ namespace SelsaRa
                 }
                 TimeSpan t = System.DateTime.Now.Subtract(StartTime);
                 double TimeFromStart = t.TotalSeconds;
-                if (SensorDataFileCSV !=null)
+                if (SensorDataFileCSV !=null && !BinaryStreamRuns)
                 {
                     if (currentSensor.Type == SensorType.WM)
                     {

@@ -278,7 +278,7 @@ namespace SelsaRa
 
                         if (file_length > NumberOfIterationsInLoop * InBinSizeOfCommand)
                         {
-                            ResidualFrameBytesNum = (file_length - NumberOfIterationsInLoop * InBinSizeOfCommand) / BinMethodRatio_x2;
+                            ResidualFrameBytesNum = (file_length - NumberOfIterationsInLoop * InBinSizeOfCommand) / 2;
                             NumberOfIterationsInLoop++;
                         }
 

@@ -172,7 +172,14 @@ namespace SelsaRa
             string manual = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "README.md");
             try
             {
-                Process.Start(manual);
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    Process.Start("xdg-open", "\"" + manual + "\"");      // Mono hands no plain file to the desktop's opener
+                }
+                else
+                {
+                    Process.Start(manual);
+                }
             }
             catch (Exception e)
             {

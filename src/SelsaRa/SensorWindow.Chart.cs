@@ -14,7 +14,7 @@ namespace SelsaRa
         {
             StartTime = DateTime.Now;
             bool wm = currentSensor.Type == SensorType.WM;
-            if (SensorDataFileCSV != null)
+            if (SensorDataFileCSV != null && !BinaryStreamRuns)        // a binary stream has its own header
             {
                 SensorDataFileCSV.WriteLine(wm ? "Time(s),T_IN(°C),T_OUT(°C),Flow(l/min),Power(W)" : "Time(s),Value,Unit");
             }

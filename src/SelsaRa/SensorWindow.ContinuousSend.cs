@@ -11,11 +11,17 @@ namespace SelsaRa
         private bool FreqFromDevice = false;
         private uint MissedPulses = 0;
 
+        // The binary modes send a record every second and write rows of their own under their headers
+        private bool BinaryStreamRuns
+        {
+            get { return currentSensor.CS_Mode == ContinuousSendMode.PYRO_BINARY_CALC || currentSensor.CS_Mode == ContinuousSendMode.PYRO_BINARY_ADC_RAW; }
+        }
+
         // Reads the pyro continuous-send stream (CS 2, 3, 4, 6)
         private void ReadMeasurementEnergyPyro_CS_Mode_Procedure()
         {
             MeasurementTimerAct(false, 0);
-            bool binary = currentSensor.CS_Mode == ContinuousSendMode.PYRO_BINARY_CALC || currentSensor.CS_Mode == ContinuousSendMode.PYRO_BINARY_ADC_RAW;
+            bool binary = BinaryStreamRuns;
             if (ParsedCS_Mode != currentSensor.CS_Mode)
             {
                 ParsedCS_Mode = currentSensor.CS_Mode;
@@ -43,7 +49,7 @@ namespace SelsaRa
             int received = ReceivedRawData.Count - before;
             ccnt += (uint)received;
             max_buff = Math.Max(max_buff, ReceivedRawData.Count);
-            TimeWithoutData = (received > 0) ? 0 : TimeWithoutData + CS_ModeTickMs;
+            TimeWithoutData = (received > 0 || !binary) ? 0 : TimeWithoutData + CS_ModeTickMs;
 
             if (BH_ON)
             {
@@ -63,6 +69,8 @@ namespace SelsaRa
             if (sinceUpdate >= StatisticUdateTimeMs)
             {
                 ReceiveLabel.Text = (ccnt * 1000.0 / sinceUpdate).ToString("0") + "B/s max:" + max_buff.ToString();
+                CloseSocketButton.BringToFront();               // the growing label must not cover the buttons under it
+                BLACK_HOLE_button.BringToFront();
                 ccnt = 0;
                 UpdateLabel = now;
             }
@@ -216,6 +224,10 @@ namespace SelsaRa
                 dPulsesFreqCalc = 0;
             }
             AdditionalData1.Text = "Trig";
+            if (currentSensor.CS_Mode == ContinuousSendMode.PYRO_BINARY_CALC && SensorDataFileCSV != null)
+            {
+                SensorDataFileCSV.WriteLine(timeStamp.ToString() + "," + value + "," + GlobalFunctions.CurrentUnitsSuffix(currentSensor.CurrentUnit));
+            }
             PrepareAndPrintData("*" + value, (int)dTime_uS, true);
         }
 

@@ -579,6 +579,10 @@ namespace SelsaRa
                                 case ContinuousSendMode.PYRO_BINARY_ADC_RAW:
                                     SensorDataFileCSV.WriteLine("Index,Time(uS),Value,Unit");
                                     break;
+                                case ContinuousSendMode.REGULAR_ASCII:
+                                case ContinuousSendMode.PYRO_FULL_ASCII:
+                                    SensorDataFileCSV.WriteLine("Time(s),Value,Unit");
+                                    break;
                             }
                         }
 

@@ -427,6 +427,7 @@ namespace SelsaRa
             {
                 int messageLength = UDP_Socket.EndReceive(ar);
                 UDP_ReplyText = Encoding.Default.GetString(byteData, 0, messageLength);
+                BeginInvoke((MethodInvoker)UDP_CommnadReplyPrint);
                 byteData = new byte[1024];
 
                 UDP_Socket.BeginReceiveFrom(byteData, 0, byteData.Length, SocketFlags.None, ref UDP_EndPoint, new AsyncCallback(UDP_Receive), null);
