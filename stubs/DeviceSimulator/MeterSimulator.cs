@@ -39,7 +39,7 @@ namespace DeviceSimulator
         public double PulseRate = 10;                       // Hz
 
         // Device state that the commands change
-        public bool Echo = false;
+        public bool Echo = true;                            // kept over a restart, as the program leaves it
         public int MeasureMode = 2;                         // 2 power, 3 energy
         public int RangeIndex;                              // -1 = AUTO
         public int RawRange = 0;
@@ -66,6 +66,7 @@ namespace DeviceSimulator
         public bool SplitNextBlock = false;                 // the next binary block goes out in two parts
 
         private double[] Ranges;
+        private int[] StartupSettings;                      // HC S keeps them; a reset comes back with them
         private bool HasAuto;
         private int WavelengthMin, WavelengthMax;
         private string[] PulseWidths = { "30uS", "1mS", "5mS" };
@@ -120,15 +121,27 @@ namespace DeviceSimulator
             PulseEnergy = head == "PY" ? 1e-3 : head == "SI" ? 1e-4 : 1.0;
             FlashStart = deviceCode == "UE" ? 0x6000 : deviceCode == "WM" ? 0x5000 : 0xA000;
             WritePointer = FlashStart;
-            int versionWord = (int)Math.Round(Version * 100);
-            Flash[FlashStart] = (byte)versionWord;
-            Flash[FlashStart + 1] = (byte)(versionWord >> 8);
+            StartupSettings = Settings;
+        }
+
+        // The settings HC S saves: range, wavelength slot, filter/diffuser, pulse width, thresholds, measure mode
+        private int[] Settings
+        {
+            get { return new[] { RangeIndex, WavelengthSlot, FilterPosition, PulseWidthIndex, ThermalThreshold, UserThreshold, MeasureMode }; }
+            set
+            {
+                RangeIndex = value[0]; WavelengthSlot = value[1]; FilterPosition = value[2]; PulseWidthIndex = value[3];
+                ThermalThreshold = value[4]; UserThreshold = value[5]; MeasureMode = value[6];
+            }
         }
 
         private bool WaterFlowHead { get { return (DeviceCode == "FM" || DeviceCode == "WM") && Head == "TH"; } }
 
         public void Start(IPAddress address, int port, bool udp)
         {
+            int versionWord = (int)Math.Round(Version * 100);
+            Flash[FlashStart] = (byte)versionWord;
+            Flash[FlashStart + 1] = (byte)(versionWord >> 8);
             Listener = new TcpListener(address, port);
             Listener.Start();
             Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
@@ -290,6 +303,7 @@ namespace DeviceSimulator
                     if (a[0] != "8") return "?BAD PARAMETER";
                     close = true;
                     StartApplication();
+                    Settings = StartupSettings;
                     CS_Mode = 1;
                     ZeroingState = "";
                     return "*";
@@ -422,7 +436,9 @@ namespace DeviceSimulator
                     if (raw < 0 || raw > 15) return "?BAD PARAMETER";
                     RawRange = raw;
                     return "*";
-                case "HC": return "*";
+                case "HC":
+                    StartupSettings = Settings;
+                    return "*";
                 case "HS": return "*";
                 case "SP":
                 case "SA":

@@ -1,6 +1,7 @@
 // Starts the laser meter stand-in (see MeterSimulator.cs) from the command line.
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Threading;
 
@@ -31,6 +32,8 @@ namespace DeviceSimulator
                 else if (args[i] == "--rate") sim.PulseRate = double.Parse(args[++i], CultureInfo.InvariantCulture);
                 else if (args[i] == "--laser-off") sim.LaserOn = false;
                 else if (args[i] == "--boot") sim.BootMode = true;
+                else if (args[i] == "--limits") sim.Limits = args[++i].Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                else if (args[i] == "--name") sim.DeviceName = args[++i];
             }
             sim.Start(address, port, udp);
             Console.WriteLine("Meter stand-in " + deviceCode + " " + sim.Version.ToString("0.00", CultureInfo.InvariantCulture) + " with head " + head + " on " + address + ":" + sim.Port + (udp ? " (UDP 11000)" : ""));
