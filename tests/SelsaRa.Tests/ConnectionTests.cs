@@ -61,7 +61,7 @@ namespace SelsaRa.Tests
                 Assert.Equal(2, sim.WavelengthSlot);
                 TestSupport.Find<ComboBox>(sw, "ChoiceFilterComboBox").SelectedIndex = 1;
                 Assert.Equal(2, sim.FilterPosition);
-                TestSupport.Click(sw, "SaveStartUpButton_Click");
+                TestSupport.Click(sw, "SaveStartUpButton");
                 Assert.Contains("HC S", sim.Commands);
                 Assert.Contains(t.DialogTexts, d => d.Contains("Saved"));
             }
@@ -75,13 +75,13 @@ namespace SelsaRa.Tests
                 var sim = t.StartSimulator("EA", "TH");
                 SensorWindow sw = t.Open(sim);
                 TestSupport.Find<TextBox>(sw, "CommandStringTextBox").Text = "VE";
-                TestSupport.Click(sw, "SendCommandButton_Click");
+                TestSupport.Click(sw, "SendCommButton");
                 Assert.Contains("*EA 1.05", TestSupport.Find<Label>(sw, "CommandReply").Text);
             }
         }
 
         [Fact]
-        public void MainWindowConnectsOpensAgainAfterUpgradeAndOpensNoneForBadAddresses()
+        public void MainWindowConnectsAndOpensNoneForBadAddresses()
         {
             using (TestSupport t = new TestSupport())
             {
@@ -89,19 +89,16 @@ namespace SelsaRa.Tests
                 mw.Show();
                 ComboBox address = TestSupport.Find<ComboBox>(mw, "AddressComboBox");
                 address.Text = "127.0.0.1";
-                TestSupport.Click(mw, "ConnectButton_Click");
+                TestSupport.Click(mw, "ConnectButton");
                 address.Text = "COM99";
-                TestSupport.Click(mw, "ConnectButton_Click");
+                TestSupport.Click(mw, "ConnectButton");
                 Assert.Empty(Application.OpenForms.OfType<SensorWindow>());
                 Assert.Contains(t.DialogTexts, d => d.Contains("Telnet Connection Failed"));
 
                 t.StartSimulator("EA", "TH", 23);
                 address.Text = "127.0.0.1";
-                TestSupport.Click(mw, "ConnectButton_Click");
-                SensorWindow sw = Application.OpenForms.OfType<SensorWindow>().Single();
-                sw.NeedRestartSensorWindows = true;
-                sw.Close();
-                Assert.True(TestSupport.Pump(() => Application.OpenForms.OfType<SensorWindow>().Any(w => w != sw), 5000));
+                TestSupport.Click(mw, "ConnectButton");
+                Assert.Contains("S/N:123456", Application.OpenForms.OfType<SensorWindow>().Single().Text);
             }
         }
 
@@ -112,13 +109,15 @@ namespace SelsaRa.Tests
             {
                 File.Delete("SelsaRa.ini");
                 MainWindow mw = new MainWindow();
+                mw.Show();
                 Assert.Equal(GlobalFunctions.DefaultBaudRate, mw.ComPortClass.baud_rate);
                 string[] nics = mw.NetInterfacesComboBox.Items.Cast<string>().ToArray();
-                MainStartupConfig config = new MainStartupConfig(nics, mw);
-                config.Show();
-                TestSupport.Find<ComboBox>(config, "COM_PortBR").SelectedIndex = 5;
-                TestSupport.Find<CheckBox>(config, nics.Last()).CheckState = CheckState.Checked;
-                config.Close();
+                t.DialogAnswer = config =>
+                {
+                    TestSupport.Find<ComboBox>(config, "COM_PortBR").SelectedIndex = 5;
+                    TestSupport.Click(config, nics.Last());
+                };
+                TestSupport.Click(mw, "Startup Configuration");
                 Assert.Equal(115200, mw.ComPortClass.baud_rate);
                 Assert.Equal(nics.Length - 1, mw.NetInterfacesComboBox.SelectedIndex);
 

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -40,10 +42,11 @@ namespace SelsaRa.Tests
         {
             using (TestSupport t = new TestSupport())
             {
+                GlobalFunctions.DebugModeEn = true;
                 var sim = t.StartSimulator("EA", "PY");
                 sim.PulseEnergy = 2e-3;
                 SensorWindow sw = t.Open(sim);
-                TestSupport.Click(sw, "StartCS_mode3_Button_Click");
+                TestSupport.Click(sw, "StartCS_mode3_Button");
                 Assert.Equal(3, sim.CS_Mode);
                 Label missed = TestSupport.Find<Label>(sw, "CountMissPulseLabel");
                 TestSupport.Pump(500);
@@ -51,6 +54,42 @@ namespace SelsaRa.Tests
                 Assert.True(TestSupport.Pump(() => missed.Text == "1", 5000));
                 Assert.Equal("CS3", TestSupport.Find<Label>(sw, "CS_mode_label").Text);
                 AssertEnergiesNear(sw, 2e-3);
+            }
+        }
+
+        [Fact]
+        public void QuietTextStreamIsNotTakenForALostLink()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                GlobalFunctions.DebugModeEn = true;
+                var sim = t.StartSimulator("EA", "PY");
+                SensorWindow sw = t.Open(sim);
+                TestSupport.Click(sw, "StartCS_mode2_Button");
+                TestSupport.Find<TextBox>(sw, "SimulFreqTextBox").Text = "0";
+                TestSupport.Click(sw, "SimulFreqButton");
+                Assert.Equal(0, sim.PulseRate);
+                Assert.False(TestSupport.Pump(() => sim.CS_Mode != 2 || TestSupport.Sent(sim, "QU") > 0, 15000));    // longer than the 10 s without data
+            }
+        }
+
+        [Fact]
+        public void BinaryStreamRowsCarryTheStreamTimeStampsUnderTheirHeader()
+        {
+            using (TestSupport t = new TestSupport())
+            {
+                GlobalFunctions.DebugModeEn = true;
+                SensorWindow sw = t.Open(t.StartSimulator("EA", "PY"));
+                TestSupport.Click(sw, "button2");           // CS4
+                TestSupport.Pump(2000);
+                sw.Close();
+                TestSupport.Pump(100);
+                string[] lines = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "SelsaRa", "ADR_127_0_0_1.csv"));
+                string[][] rows = lines.Skip(Array.LastIndexOf(lines, "Time(uS),Value,Unit") + 1).TakeWhile(l => !l.Contains("Mode")).Select(l => l.Split(',')).ToArray();
+                Assert.InRange(rows.Length, 10, 30);
+                Assert.All(rows, r => Assert.Equal("J", r[2]));
+                long[] times = rows.Select(r => long.Parse(r[0])).ToArray();
+                Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), step => Assert.InRange(step, 50000, 150000));    // pulses at 10 Hz
             }
         }
 
@@ -63,7 +102,7 @@ namespace SelsaRa.Tests
                 SensorWindow sw = t.Open(sim);
                 TestSupport.Pump(500);
                 TestSupport.Find<TextBox>(sw, "CommandStringTextBox").Text = "SF";
-                TestSupport.Click(sw, "SendCommandButton_Click");
+                TestSupport.Click(sw, "SendCommButton");
                 Assert.Contains("*1.000E+1", TestSupport.Find<Label>(sw, "CommandReply").Text);
                 Assert.True(TestSupport.Pump(() => sim.CS_Mode == 4, 3000));
                 int pulses = TestSupport.Field<int>(sw, "StatisticArrayPointer");
@@ -80,7 +119,7 @@ namespace SelsaRa.Tests
                 sim.PulseEnergy = 2.0;
                 sim.PulseRate = 0.5;
                 SensorWindow sw = t.Open(sim);
-                TestSupport.Click(sw, "SetMeasurementValueButton_Click");
+                TestSupport.Click(sw, "SetMeasurementValueButton");
                 Assert.Equal(3, sim.MeasureMode);
                 Label state = TestSupport.Find<Label>(sw, "AdditionalData1");
                 Label value = TestSupport.Find<Label>(sw, "MeasurementValueLabel");

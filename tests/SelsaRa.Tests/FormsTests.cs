@@ -8,6 +8,13 @@ namespace SelsaRa.Tests
 {
     public class FormsTests
     {
+        private static ModifyWL OpenModifyWL(SensorWindow sw, string entry)
+        {
+            ComboBox list = TestSupport.Find<ComboBox>(sw, "WavelengthsChoiceComboBox");
+            list.SelectedIndex = list.Items.IndexOf(entry);
+            return Application.OpenForms.OfType<ModifyWL>().Single();
+        }
+
         [Fact]
         public void ModifyWavelengthAddsAndRemovesAndRefusesOneOutOfRange()
         {
@@ -15,24 +22,22 @@ namespace SelsaRa.Tests
             {
                 var sim = t.StartSimulator("EA", "TH");
                 SensorWindow sw = t.Open(sim);
-                ModifyWL add = new ModifyWL(sw, SensorWindow.WL_ChangeType.ADD);
-                add.Show();
+                ModifyWL add = OpenModifyWL(sw, "Add...");
                 TestSupport.Find<TextBox>(add, "EditWL_TextBox").Text = "800";
-                TestSupport.Click(add, "ChangeWL_button_Click");
+                TestSupport.Click(add, "ChangeWL_button");
                 Assert.Equal("800", sim.Wavelengths[3]);
                 Assert.Contains("800", TestSupport.Find<ComboBox>(sw, "WavelengthsChoiceComboBox").Items.Cast<string>());
 
-                ModifyWL remove = new ModifyWL(sw, SensorWindow.WL_ChangeType.REMOVE);
-                remove.Show();
+                ModifyWL remove = OpenModifyWL(sw, "Remove...");
                 ListBox list = TestSupport.Find<ListBox>(remove, "ListOf_WL_ListBox");
                 list.SelectedIndex = list.Items.IndexOf("800");
-                TestSupport.Click(remove, "ChangeWL_button_Click");
+                TestSupport.Click(remove, "ListOf_WL_ListBox");
+                TestSupport.Click(remove, "RemoveButton");
                 Assert.Equal("NONE", sim.Wavelengths[3]);
 
-                ModifyWL wrong = new ModifyWL(sw, SensorWindow.WL_ChangeType.ADD);
-                wrong.Show();
+                ModifyWL wrong = OpenModifyWL(sw, "Add...");
                 TestSupport.Find<TextBox>(wrong, "EditWL_TextBox").Text = "50";
-                TestSupport.Click(wrong, "ChangeWL_button_Click");
+                TestSupport.Click(wrong, "ChangeWL_button");
                 Assert.Equal("NONE", sim.Wavelengths[3]);
                 Assert.Contains(t.DialogTexts, d => d.Contains("Failed Add WaveLength"));
             }
@@ -46,48 +51,54 @@ namespace SelsaRa.Tests
                 var sim = t.StartSimulator("EA", "TH");
                 sim.LaserOn = false;
                 SensorWindow sw = t.Open(sim);
-                TestSupport.Click(sw, "zeroingToolStripMenuItem_Click");
+                TestSupport.Click(sw, "Zeroing_ToolStripMenuItem");
                 ZeroingForm zeroing = Application.OpenForms.OfType<ZeroingForm>().Single();
                 Label status = TestSupport.Find<Label>(zeroing, "ZeroingStatusLabel");
-                TestSupport.Click(zeroing, "StartZeroingButton_Click");
-                Assert.True(TestSupport.Pump(() => status.Text == "Zeroing completed", 8000));
-                TestSupport.Click(zeroing, "SaveZeroingButton_Click");
+                TestSupport.Click(zeroing, "StartZeroingButton");
+                Button save = TestSupport.Find<Button>(zeroing, "SaveZeroingButton");
+                Assert.True(TestSupport.Pump(() => status.Text == "Zeroing completed" && save.Enabled, 8000));
+                TestSupport.Click(zeroing, "SaveZeroingButton");
                 Assert.Contains(t.DialogTexts, d => d.Contains("Zeroing saved"));
 
                 sim.LaserOn = true;
-                TestSupport.Click(sw, "zeroingToolStripMenuItem_Click");
+                TestSupport.Click(sw, "Zeroing_ToolStripMenuItem");
                 zeroing = Application.OpenForms.OfType<ZeroingForm>().Single();
                 status = TestSupport.Find<Label>(zeroing, "ZeroingStatusLabel");
-                TestSupport.Click(zeroing, "StartZeroingButton_Click");
+                TestSupport.Click(zeroing, "StartZeroingButton");
                 Assert.True(TestSupport.Pump(() => status.Text == "Zeroing failed", 8000));
             }
         }
 
         [Fact]
-        public void FirmwareUpgradeProgramsTheFlashAndRestartsTheWindow()
+        public void FirmwareUpgradeWritesAFileOfAnyEvenLengthAndTheMainWindowReopensTheWindow()
         {
             using (TestSupport t = new TestSupport())
             {
-                var sim = t.StartSimulator("EA", "TH");
-                SensorWindow sw = t.Open(sim);
-                byte[] image = Enumerable.Range(0, 64).Select(i => (byte)(i * 7)).ToArray();
+                var sim = t.StartSimulator("EA", "TH", 23);
+                MainWindow mw = new MainWindow();
+                mw.Show();
+                TestSupport.Find<ComboBox>(mw, "AddressComboBox").Text = "127.0.0.1";
+                TestSupport.Click(mw, "ConnectButton");
+                SensorWindow sw = Application.OpenForms.OfType<SensorWindow>().Single();
+                byte[] image = Enumerable.Range(0, 2002).Select(i => (byte)(i * 7)).ToArray();   // not a multiple of a 16-byte frame
                 image[0] = 106;             // the application's version word, in hundredths
                 image[1] = 0;
                 Directory.CreateDirectory("Firmware");
                 File.WriteAllBytes("Firmware/EA1A106.bin", image);
                 try
                 {
-                    TestSupport.Call(sw, "StartUpgrade", false);
-                    Assert.True(TestSupport.Pump(() => sw.NeedRestartSensorWindows && !sw.Visible, 40000), string.Join(" | ", t.DialogTexts));
+                    t.DialogButton = "Yes";
+                    TestSupport.Click(sw, "firmwareUpgradeToolStripMenuItem");
+                    Assert.True(TestSupport.Pump(() => Application.OpenForms.OfType<SensorWindow>().Any(w => w != sw && w.Text.Contains("F/W:1.06")), 40000),
+                                string.Join(" | ", t.DialogTexts));
                 }
                 finally
                 {
                     Directory.Delete("Firmware", true);
                 }
-                Assert.Equal(image, sim.Flash.Skip(sim.FlashStart).Take(64));
-                Assert.Equal(1.06, sim.Version);
+                Assert.Equal(image, sim.Flash.Skip(sim.FlashStart).Take(image.Length));
+                Assert.Equal(0xFF, sim.Flash[sim.FlashStart + image.Length]);
                 Assert.False(sim.BootMode);
-                Assert.True(sw.NeedRestartSensorWindows);
                 Assert.Contains(t.DialogTexts, d => d.Contains("Upgrade Done!"));
             }
         }
@@ -99,30 +110,29 @@ namespace SelsaRa.Tests
             {
                 var sim = t.StartSimulator("EA", "TH");
                 SensorWindow sw = t.Open(sim);
-                TestSupport.Click(sw, "SetupDeviceToolStripMenuItem_Click");
+                t.DialogAnswer = setup =>
+                {
+                    TestSupport.Find<TextBox>(setup, "AddressTextBox").Text = "127.0.0.2";
+                    TestSupport.Click(setup, "DhcpCheckBox");
+                    TestSupport.Click(setup, "SaveButton");
+                };
+                TestSupport.Click(sw, "deviceToolStripMenuItem");
                 Assert.Contains(t.DialogTexts, d => d.Contains("00-1A-2B-3C-4D-5E"));
-
-                Form setup = OpenSetup(sw);
-                TestSupport.Find<TextBox>(setup, "AddressTextBox").Text = "127.0.0.2";
-                TestSupport.Find<CheckBox>(setup, "DhcpCheckBox").Checked = true;
-                TestSupport.Click(setup, "SaveButton_Click");
                 Assert.Equal("127.0.0.2", sim.NetAddress);
-                Assert.Equal("127.0.0.2", TestSupport.Find<TextBox>(OpenSetup(sw), "AddressTextBox").Text);
+                Assert.True(sim.Dhcp);
 
-                setup = OpenSetup(sw);
-                TestSupport.Find<TextBox>(setup, "AddressTextBox").Text = "127.0.0.300";
-                TestSupport.Click(setup, "SaveButton_Click");
+                string shown = null;
+                t.DialogAnswer = setup =>
+                {
+                    shown = TestSupport.Find<TextBox>(setup, "AddressTextBox").Text;
+                    TestSupport.Find<TextBox>(setup, "AddressTextBox").Text = "127.0.0.300";
+                    TestSupport.Click(setup, "SaveButton");
+                };
+                TestSupport.Click(sw, "deviceToolStripMenuItem");
+                Assert.Equal("127.0.0.2", shown);
                 Assert.Equal("127.0.0.2", sim.NetAddress);
                 Assert.Contains(t.DialogTexts, d => d.Contains("Setup not saved"));
             }
-        }
-
-        private static Form OpenSetup(SensorWindow sw)
-        {
-            object[] args = { sw.Text, sw, false };
-            Form setup = (Form)Activator.CreateInstance(typeof(SensorWindow).Assembly.GetType("SelsaRa.SensorSetupDisplayView"), args);
-            Assert.True((bool)args[2]);
-            return setup;
         }
 
         [Fact]
@@ -131,7 +141,7 @@ namespace SelsaRa.Tests
             using (TestSupport t = new TestSupport())
             {
                 SensorWindow sw = t.Open(t.StartSimulator("EA", "TH"));
-                TestSupport.Click(sw, "MyAboutMenu_Click");
+                TestSupport.Click(sw, "MyAboutMenu");
                 Form about = Application.OpenForms.Cast<Form>().Single(f => f.Text == "About");
                 Assert.Contains("S/N:123456", TestSupport.Find<Label>(about, "AboutLabel").Text);
             }
@@ -143,7 +153,7 @@ namespace SelsaRa.Tests
             using (TestSupport t = new TestSupport())
             {
                 SensorWindow sw = t.Open(t.StartSimulator("EA", "TH"));
-                TestSupport.Click(sw, "OpenChart_Click");
+                TestSupport.Click(sw, "OpenChartButton");
                 Button chartButton = TestSupport.Find<Button>(sw, "OpenChartButton");
                 Assert.False(chartButton.Enabled);
                 Assert.Equal(new[] { sw.PowerLine }, sw.GraphsChart.myGraphControl.GraphPane.CurveList);

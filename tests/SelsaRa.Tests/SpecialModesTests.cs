@@ -17,7 +17,7 @@ namespace SelsaRa.Tests
                 SensorWindow sw = t.Open(sim);
                 Button mode = TestSupport.Find<Button>(sw, "SetMeasurementValueButton");
                 Assert.Equal("Low Freq. Power", mode.Text);
-                TestSupport.Click(sw, "SetMeasurementValueButton_Click");
+                TestSupport.Click(sw, "SetMeasurementValueButton");
                 Assert.True(sim.LowFreqPower);
                 Assert.Equal("Power", mode.Text);
                 ComboBox frequencies = TestSupport.Find<ComboBox>(sw, "PulseWidthComboBox");
@@ -28,7 +28,7 @@ namespace SelsaRa.Tests
                 int readings = TestSupport.Field<int>(sw, "StatisticArrayPointer");
                 Assert.True(TestSupport.Pump(() => TestSupport.Field<int>(sw, "StatisticArrayPointer") > readings + 3, 5000));
 
-                TestSupport.Click(sw, "SetMeasurementValueButton_Click");
+                TestSupport.Click(sw, "SetMeasurementValueButton");
                 Assert.False(sim.LowFreqPower);
                 Assert.Equal("Low Freq. Power", mode.Text);
             }
@@ -44,11 +44,12 @@ namespace SelsaRa.Tests
                 SensorWindow sw = t.Open(sim);
                 Assert.Equal(SensorWindow.SensorType.WM, sw.currentSensor.Type);
                 Assert.Equal(50, sw.WFAlimits.UserPowerMax);
-                TestSupport.Click(sw, "OpenChart_Click");
+                TestSupport.Click(sw, "OpenChartButton");
                 Label power = TestSupport.Find<Label>(sw, "MeasurementValueLabel");
                 Assert.True(TestSupport.Pump(() => power.ForeColor == Color.Red, 5000), power.Text);
                 Assert.Equal(Color.Black, TestSupport.Find<Label>(sw, "AdditionalData3").ForeColor);
                 Assert.EndsWith(" l/m", TestSupport.Find<Label>(sw, "AdditionalData3").Text);
+                Assert.InRange(double.Parse(TestSupport.Find<Label>(sw, "AdditionalData1").Text.TrimEnd('C', '°')), 19.9, 20.1);    // the inlet temperature
                 Assert.Equal(5, sw.GraphsChart.myGraphControl.GraphPane.CurveList.Count);
                 Assert.All(sw.GraphsChart.myGraphControl.GraphPane.CurveList, c => Assert.NotEmpty(c.Points));
             }
@@ -64,7 +65,7 @@ namespace SelsaRa.Tests
                 SensorWindow sw = t.Open(sim);
                 TestSupport.Pump(500);
                 t.DialogButton = "OK";
-                TestSupport.Click(sw, "WMA_TemperatureOffsetChangeEvent");
+                TestSupport.Click(sw, "SetMeasurementValueButton");
                 Assert.InRange(sim.TemperatureOffset, 33, 37);
                 Assert.Equal(sim.TemperatureOffset, TestSupport.Field<int>(sw, "dTemperature_offset"));
             }

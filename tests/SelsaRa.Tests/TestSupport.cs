@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -18,6 +19,8 @@ namespace SelsaRa.Tests
     {
         public readonly List<string> DialogTexts = new List<string>();
         public string DialogButton = null;          // null closes a dialog; else the button with this text is clicked
+        public Action<Form> DialogAnswer = null;    // fills in the next dialog, which is closed after it if still open
+        private readonly HashSet<Form> Answered = new HashSet<Form>();
         private readonly List<MeterSimulator> Simulators = new List<MeterSimulator>();
         private readonly System.Windows.Forms.Timer DialogTimer = new System.Windows.Forms.Timer { Interval = 100 };
 
@@ -64,10 +67,22 @@ namespace SelsaRa.Tests
 
         private void AnswerDialogs()
         {
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !Answered.Contains(f)).ToList())
             {
                 FieldInfo message = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                 DialogTexts.Add(f.Text + " " + (message != null ? message.GetValue(f) + " " : "") + string.Join(" ", AllControls(f).Select(c => c.Text)));
+                Action<Form> answer = DialogAnswer;
+                if (answer != null)
+                {
+                    DialogAnswer = null;
+                    Answered.Add(f);
+                    f.BeginInvoke((Action)(() =>            // after this tick, so that the dialogs it opens are answered too
+                    {
+                        answer(f);
+                        if (f.Visible) f.Close();
+                    }));
+                    continue;
+                }
                 Button button = AllControls(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == DialogButton);
                 if (button != null) button.PerformClick();
                 else f.Close();
@@ -88,16 +103,38 @@ namespace SelsaRa.Tests
             return (T)form.Controls.Find(name, true).Single();
         }
 
-        public static object Call(object target, string method, params object[] args)
+        // Clicks the form's control or menu item with this name (a menu item may be named by its text) as the user does
+        public static void Click(Form form, string name)
         {
-            MethodInfo m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-                                 .First(x => x.Name == method && x.GetParameters().Length == args.Length);
-            return m.Invoke(target, args);
+            Control control = form.Controls.Find(name, true).SingleOrDefault();
+            if (control is IButtonControl) ((IButtonControl)control).PerformClick();
+            else if (control is RadioButton) ((RadioButton)control).PerformClick();
+            else if (control != null) typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+            else MenuItems(form.Controls.OfType<MenuStrip>().SelectMany(m => m.Items.Cast<ToolStripItem>())).Single(i => i.Name == name || i.Text == name).PerformClick();
         }
 
-        public static void Click(object target, string handler)
+        private static IEnumerable<ToolStripMenuItem> MenuItems(IEnumerable<ToolStripItem> items)
         {
-            Call(target, handler, target, EventArgs.Empty);
+            foreach (ToolStripMenuItem item in items.OfType<ToolStripMenuItem>())
+            {
+                yield return item;
+                foreach (ToolStripMenuItem child in MenuItems(item.DropDownItems.Cast<ToolStripItem>())) yield return child;
+            }
+        }
+
+        // How many times the device got this command
+        public static int Sent(MeterSimulator sim, string command)
+        {
+            lock (sim) return sim.Commands.Count(c => c == command);
+        }
+
+        // A log file the window still writes
+        public static string ReadShared(string path)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         public static T Field<T>(object target, string name)
