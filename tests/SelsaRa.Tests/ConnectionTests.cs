@@ -62,7 +62,7 @@ namespace SelsaRa.Tests
                 TestSupport.Find<ComboBox>(sw, "ChoiceFilterComboBox").SelectedIndex = 1;
                 Assert.Equal(2, sim.FilterPosition);
                 TestSupport.Click(sw, "SaveStartUpButton");
-                Assert.Contains("HC S", sim.Commands);
+                Assert.Equal(1, TestSupport.Sent(sim, "HC S"));
                 Assert.Contains(t.DialogTexts, d => d.Contains("Saved"));
             }
         }
