@@ -121,6 +121,9 @@ namespace SelsaRa
                             return false;
                         }
                     }
+                    CommandProcedureAct = true;                 //The CS 1 call has ended its own command, not this one
+                    SendCommButton.Click -= new EventHandler(SendCommandButton_Click);
+                    CommandStringTextBox.DoubleClick -= new EventHandler(SendCommandButton_Click);
                 }
             }
 
@@ -316,9 +319,12 @@ namespace SelsaRa
                         comm = RequestCommandStartString + CommandIndicatorCounter.ToString("X4") + "$" + comm + "\r\n";
                         byte[] sendbuf = Encoding.ASCII.GetBytes(comm);
                         UDP_Socket.BeginSendTo(sendbuf, 0, sendbuf.Length, SocketFlags.None, UDP_EndPoint, (AsyncCallback)UDP_Send, null);
-                        CommandReply.Text = UDP_ReplyText;
+                        CommandReply.Text = "";
                     }
-                    catch { }
+                    catch (Exception exp)
+                    {
+                        MessageBox.Show(exp.Message, "UDP Send", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
                 }
                 else
                 {
@@ -328,6 +334,8 @@ namespace SelsaRa
                 }
             }
             SendCommButton.Enabled = true;
+            SendCommButton.Click -= new EventHandler(SendCommandButton_Click);              //SendCommand above attaches them at its end too
+            CommandStringTextBox.DoubleClick -= new EventHandler(SendCommandButton_Click);
             SendCommButton.Click += new EventHandler(SendCommandButton_Click);
             CommandStringTextBox.DoubleClick += new EventHandler(SendCommandButton_Click);
         }

@@ -61,7 +61,7 @@ namespace SelsaRa
                 try
                 {
                     DEV = ans.Substring(1, 2);
-                    DeviceVersion = Convert.ToDouble(ans.Substring(3));
+                    DeviceVersion = Convert.ToDouble(ans.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -191,7 +191,7 @@ namespace SelsaRa
             try
             {
                 DirectoryInfo di = new DirectoryInfo("Firmware");
-                FileInfo[] fi = di.GetFiles(PatternNameBinFile + "*.bin");
+                FileInfo[] fi = PatternNameBinFile == "" ? new FileInfo[0] : di.GetFiles(PatternNameBinFile + "*.bin");   //no name for this class: no file
                 int nf = fi.Length;
                 double[] v = new double[nf];
                 int i = 0;
@@ -204,7 +204,7 @@ namespace SelsaRa
                     {
                         v[i++] = Convert.ToDouble(f.Name.Substring(p1, p2 - p1)) / 100.0;
                     }
-                    catch { break; }
+                    catch { continue; }
                 }
                 int j = 0, k = 0;
                 for (; k < nf; k++)

@@ -126,39 +126,40 @@ namespace SelsaRa
         {
             res = true;
             currentSensor.CS_Mode = ContinuousSendMode.NO_Continuous;
+            this.Id = ID;      //Have to Be declared only in the SensorWindows constructor
+
+            this.DeviceInterfaceAddress = InterfaceAddress;//Have to Be declared only in the SensorWindows constructor
+
+            this.DevicePortNumberIP_Telnet = IP_PortNumberTelnet;//Have Be declared only in the SensorWindows constructor
+            this.InitializeComponent();
+
+            calculatorToolStripMenuItem.Visible = false;
+            //In Windows XP the groupBox situated exactly on the top of the form is getting not the right size. 
+            //in case of 600 height it again/still shows 701 height, in order to correct this the window's size
+            //is changed manually and the groupBox gets the right size; but for this the graphs must not appear
+            if (!GlobalFunctions.DebugModeEn)
+            {
+                DebugTestGroupBox.Visible = false;
+                Size = new Size(Size.Width, Size.Height - DebugTestGroupBox.Size.Height - 5);
+            }
+            else
+            {
+                if (InterfaceAddress == "fake")
+                {
+                    res = true;
+                    return;
+                }
+
+                DebugTestGroupBox.Visible = true;
+
+                UDP_SensorOptionsGroupBox.Visible = true;
+
+            }
+
             while (TryConnectAgain != 0)
             {
-                //Connect all values an controls reset to default values
+                //Connect all values reset to default values
                 res = true;//Have to Be declared only in the SensorWindows constructor
-                this.Id = ID;      //Have to Be declared only in the SensorWindows constructor
-
-                this.DeviceInterfaceAddress = InterfaceAddress;//Have to Be declared only in the SensorWindows constructor
-
-                this.DevicePortNumberIP_Telnet = IP_PortNumberTelnet;//Have Be declared only in the SensorWindows constructor
-                this.InitializeComponent();
-
-                calculatorToolStripMenuItem.Visible = false;
-                //In Windows XP the groupBox situated exactly on the top of the form is getting not the right size. 
-                //in case of 600 height it again/still shows 701 height, in order to correct this the window's size
-                //is changed manually and the groupBox gets the right size; but for this the graphs must not appear
-                if (!GlobalFunctions.DebugModeEn)
-                {
-                    DebugTestGroupBox.Visible = false;
-                    Size = new Size(Size.Width, Size.Height - DebugTestGroupBox.Size.Height - 5);
-                }
-                else
-                {
-                    if (InterfaceAddress == "fake")
-                    {
-                        res = true;
-                        return;
-                    }
-
-                    DebugTestGroupBox.Visible = true;
-
-                    UDP_SensorOptionsGroupBox.Visible = true;
-
-                }
 
                 if (InterfaceAddress.Contains("COM"))
                 {
@@ -218,7 +219,7 @@ namespace SelsaRa
                     StartConnProc = StartConnection();
                     if (StartConnProc)
                         ContHP = CheckConnection_HP();
-                    if (!(ContHP || StartConnProc))
+                    if (!(ContHP && StartConnProc))
                     {
                         String InfoMessage = "Mivelin device not responding";
                         if (MainWindow.GlobalLogFile != null)
@@ -425,7 +426,8 @@ namespace SelsaRa
         {
             try
             {
-                int messageLength = UDP_Socket.EndReceive(ar);
+                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                int messageLength = UDP_Socket.EndReceiveFrom(ar, ref from);
                 UDP_ReplyText = Encoding.Default.GetString(byteData, 0, messageLength);
                 BeginInvoke((MethodInvoker)UDP_CommnadReplyPrint);
                 byteData = new byte[1024];
@@ -805,7 +807,8 @@ namespace SelsaRa
                 string HeadChannelFlag = "0";
                 string curSensorInfo = "";
 
-                SendCommand("HI", "*", out curData);
+                if (!SendCommand("HI", "*", out curData))
+                    return false;
 
                 try
                 {
@@ -918,7 +921,7 @@ namespace SelsaRa
                         return false;
                 }
 
-                switch (Convert.ToUInt32(curData.Substring(1)))
+                switch (curData.StartsWith("*") ? Convert.ToUInt32(curData.Substring(1)) : 0)
                 {
                     case 2:
                         this.SetPower();
