@@ -334,7 +334,7 @@ public class GlobalFunctions
 
             if (val[last_count - i] != 0)
             {
-                TmpVal[i] = val[last_count - i];
+                TmpVal[val_count] = val[last_count - i];
                 val_count++;
             }
 
@@ -388,12 +388,14 @@ public class GlobalFunctions
     }
     public static bool CheckConnectionsPing(string IP)
     {
-        Ping ping = new Ping();
-        PingReply pingReply = ping.Send(IP,1000);
-        if (pingReply.Status == IPStatus.Success)
-            return true;
-        else
-            return false;
+        using (Ping ping = new Ping())
+        {
+            PingReply pingReply = ping.Send(IP,1000);
+            if (pingReply.Status == IPStatus.Success)
+                return true;
+            else
+                return false;
+        }
     }
 
 
@@ -421,7 +423,7 @@ public class GlobalFunctions
     public static bool CheckBaudRate(string inBD, out string outBD, out int index)
     {
         int i = 0;
-        index = 4;
+        index = Array.IndexOf(BaudRates, Convert.ToString(DefaultBaudRate));
         outBD = Convert.ToString(DefaultBaudRate);
 
         foreach (string s in BaudRates)

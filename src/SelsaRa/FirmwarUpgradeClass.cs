@@ -517,7 +517,7 @@ namespace SelsaRa
                             TimerForFirmwarUpgradeSM.Interval = 500;
                             UpgradeState = FirmwarUpgradeState.DO_RECONNECT;
                         }
-                        else if (counter_tries >= 10)
+                        else if (counter_tries >= 10 && !tmpSWT.CheckLinkConnectionStatus())
                         {
                             TimerForFirmwarUpgradeSM.Interval = 1;
                             UpgradeState = FirmwarUpgradeState.IDLE;

@@ -98,10 +98,9 @@ namespace SelsaRa
             }
             try
             {
-                if (!ConnectionStatus())
-                    return false;
+                bool connected = ConnectionStatus();
                 tcpSocket.Close();
-                return true;
+                return connected;
             }
             catch
             {
