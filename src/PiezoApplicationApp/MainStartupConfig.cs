@@ -152,7 +152,7 @@ namespace SelsaRa
         if (senderBox != ckb)
           ckb.Checked = false;
         else
-          new_param.NIC_INDEX = index;
+          new_param.NIC_INDEX = ckb.Checked ? index : 0;
         ckb.CheckStateChanged += new EventHandler(interfaceCheckBox_CheckStateChanged);
       }
     }

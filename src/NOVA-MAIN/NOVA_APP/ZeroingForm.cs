@@ -40,6 +40,7 @@ namespace SelsaRa
         }
         private void CloseZeroingForm()
         {
+            this.TimerZeroingState.Stop();
             this.Close();
             this.tmpSWT.CheckEnergyPowerState();
             // go back to measuring
@@ -171,6 +172,7 @@ namespace SelsaRa
         private void StartZeroingButton_Click(object sender, EventArgs e)
         {
             this.TimerZeroingState.Interval = 1000; // run every 1 second
+            this.TimerZeroingState.Tick -= new EventHandler(this.TimerZeroingStateTick);
             this.TimerZeroingState.Tick += new EventHandler(this.TimerZeroingStateTick);
             this.TimerZeroingState.Start();
 
