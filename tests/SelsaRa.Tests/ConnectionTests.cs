@@ -1,6 +1,11 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -22,6 +27,24 @@ namespace SelsaRa.Tests
                 Assert.Equal(new[] { "AUTO", "30.0W", "3.00W", "300mW" }, TestSupport.Find<ComboBox>(sw, "RangeChoice").Items.Cast<string>());
                 Assert.Equal("10600", TestSupport.Find<ComboBox>(sw, "WavelengthsChoiceComboBox").Text);
                 Assert.Equal(new[] { "OUT", "INS" }, TestSupport.Find<ComboBox>(sw, "ChoiceFilterComboBox").Items.Cast<string>());
+
+                var again = t.StartSimulator("EA", "TH");
+                again.RangeIndex = 99;                          // a range reply the window cannot show fails the first attempt
+                t.DialogAnswer = error => again.RangeIndex = 0;
+                SensorWindow retried = t.Open(again);
+                Assert.Contains(t.DialogTexts, d => d.Contains("Read Ranges Error!"));
+                Assert.Single(retried.Controls.Find("SendCommButton", true));
+
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    Assert.Equal(1.05, t.Open(t.StartSimulator("EA", "TH")).DeviceVersion);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
             }
         }
 
@@ -45,6 +68,12 @@ namespace SelsaRa.Tests
                 Assert.InRange(double.Parse(first[0]), 0, 1);
                 Assert.InRange(double.Parse(first[1]), 1.4, 1.6);
                 Assert.Equal("W", first[2]);
+
+                double[] samples = new double[40000];
+                samples[0] = 2;
+                samples[2] = 4;                                 // an empty slot between two readings
+                GlobalFunctions.StatisticStruct stat = GlobalFunctions.StatisticCalculation(samples, 1000, 2, 3);
+                Assert.Equal(new[] { 3.0, 2.0, 4.0 }, new[] { stat.Average, stat.Minimum, stat.Maximum });
             }
         }
 
@@ -75,8 +104,11 @@ namespace SelsaRa.Tests
                 var sim = t.StartSimulator("EA", "TH");
                 SensorWindow sw = t.Open(sim);
                 TestSupport.Find<TextBox>(sw, "CommandStringTextBox").Text = "VE";
+                int before = TestSupport.Sent(sim, "VE");
                 TestSupport.Click(sw, "SendCommButton");
                 Assert.Contains("*EA 1.05", TestSupport.Find<Label>(sw, "CommandReply").Text);
+                TestSupport.Click(sw, "SendCommButton");
+                Assert.Equal(before + 2, TestSupport.Sent(sim, "VE"));
             }
         }
 
@@ -94,6 +126,25 @@ namespace SelsaRa.Tests
                 TestSupport.Click(mw, "ConnectButton");
                 Assert.Empty(Application.OpenForms.OfType<SensorWindow>());
                 Assert.Contains(t.DialogTexts, d => d.Contains("Telnet Connection Failed"));
+
+                TcpListener refuser = new TcpListener(IPAddress.Loopback, 23);  // answers every command with a refusal
+                refuser.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                            using (TcpClient c = refuser.AcceptTcpClient())
+                            using (StreamReader r = new StreamReader(c.GetStream(), Encoding.ASCII))
+                                while (r.ReadLine() != null) c.GetStream().Write(Encoding.ASCII.GetBytes("?UC\r\n"), 0, 5);
+                    }
+                    catch { }
+                }) { IsBackground = true }.Start();
+                address.Text = "127.0.0.1";
+                TestSupport.Click(mw, "ConnectButton");
+                refuser.Stop();
+                Assert.Empty(Application.OpenForms.OfType<SensorWindow>());
+                Assert.Contains(t.DialogTexts, d => d.StartsWith("127.0.0.1 Mivelin device not responding"));
 
                 t.StartSimulator("EA", "TH", 23);
                 address.Text = "127.0.0.1";

@@ -107,6 +107,8 @@ namespace SelsaRa.Tests
                 Assert.True(TestSupport.Pump(() => sim.CS_Mode == 4, 3000));
                 int pulses = TestSupport.Field<int>(sw, "StatisticArrayPointer");
                 Assert.True(TestSupport.Pump(() => TestSupport.Field<int>(sw, "StatisticArrayPointer") > pulses + 3, 3000));
+                TestSupport.Click(sw, "SendCommButton");
+                Assert.Equal(2, TestSupport.Sent(sim, "SF"));
             }
         }
 

@@ -52,9 +52,19 @@ namespace SelsaRa.Tests
                 sim.LaserOn = false;
                 SensorWindow sw = t.Open(sim);
                 TestSupport.Click(sw, "Zeroing_ToolStripMenuItem");
+                ZeroingForm left = Application.OpenForms.OfType<ZeroingForm>().Single();
+                TestSupport.Click(left, "StartZeroingButton");
+                TestSupport.Click(left, "ExitZeroingButton");
+                TestSupport.Pump(1500);
+                Assert.Equal(0, TestSupport.Sent(sim, "ZE"));
+
+                TestSupport.Click(sw, "Zeroing_ToolStripMenuItem");
                 ZeroingForm zeroing = Application.OpenForms.OfType<ZeroingForm>().Single();
                 Label status = TestSupport.Find<Label>(zeroing, "ZeroingStatusLabel");
                 TestSupport.Click(zeroing, "StartZeroingButton");
+                TestSupport.Click(zeroing, "StartZeroingButton");
+                Assert.True(TestSupport.Pump(() => TestSupport.Sent(sim, "ZE") == 1, 3000));
+                Assert.Equal(0, TestSupport.Sent(sim, "ZQ"));   // the state machine runs once a tick
                 Button save = TestSupport.Find<Button>(zeroing, "SaveZeroingButton");
                 Assert.True(TestSupport.Pump(() => status.Text == "Zeroing completed" && save.Enabled, 8000));
                 TestSupport.Click(zeroing, "SaveZeroingButton");
@@ -91,6 +101,13 @@ namespace SelsaRa.Tests
                     TestSupport.Click(sw, "firmwareUpgradeToolStripMenuItem");
                     Assert.True(TestSupport.Pump(() => Application.OpenForms.OfType<SensorWindow>().Any(w => w != sw && w.Text.Contains("F/W:1.06")), 40000),
                                 string.Join(" | ", t.DialogTexts));
+
+                    var juno = t.StartSimulator("JN", "TH");    // a class with no firmware file of its own
+                    juno.BootMode = true;
+                    SensorWindow junoWindow = t.Open(juno);
+                    Assert.True(TestSupport.Pump(() => junoWindow.IsDisposed, 20000), string.Join(" | ", t.DialogTexts));
+                    Assert.Contains(t.DialogTexts, d => d.Contains("Problem reading/opening bin file"));
+                    Assert.NotEqual(image.Take(16), juno.Flash.Skip(juno.FlashStart).Take(16));
                 }
                 finally
                 {
