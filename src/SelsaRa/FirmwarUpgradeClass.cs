@@ -31,7 +31,7 @@ namespace SelsaRa
             CHECK_NEW_VERSION
         };
 
-        SensorWindow tmpSWT;
+        SensorWindow sensorWindow;
         UpgradeMethod UpMethod = UpgradeMethod.ASCII;
         String FileName = "";
 
@@ -50,8 +50,8 @@ namespace SelsaRa
 
         public FirmwarUpgradeClass(SensorWindow SWT, UpgradeMethod up)
         {
-            tmpSWT = SWT;
-            tmpSWT.StopMeasurementFunc();
+            sensorWindow = SWT;
+            sensorWindow.StopMeasurementFunc();
             UpMethod = up;
         }
 
@@ -64,7 +64,7 @@ namespace SelsaRa
         {
             ProgressBarMy = new Form();
             ProgressBarMy.StartPosition = FormStartPosition.Manual;      //User assign the form position
-            ProgressBarMy.Location = new System.Drawing.Point(tmpSWT.Location.X + tmpSWT.Size.Width/3, tmpSWT.Location.Y + tmpSWT.Size.Height/3);
+            ProgressBarMy.Location = new System.Drawing.Point(sensorWindow.Location.X + sensorWindow.Size.Width/3, sensorWindow.Location.Y + sensorWindow.Size.Height/3);
             ProgressBarMy.Size = new System.Drawing.Size(1, 1);
             ProgressBarMy.AutoSize = true;
             ProgressBarMy.ControlBox = false;
@@ -124,19 +124,19 @@ namespace SelsaRa
                         CommandCounterForProgressBar = 0;
                         counter_tries = 0;
                         counter_empty_commands = 0;
-                        tmpSWT.NeedRestartSensorWindows = true;
-                        tmpSWT.deviceSt = SensorWindow.DeviceState.IDLE;
-                        tmpSWT.Enabled = true;          // a disabled window does not close under Mono
-                        tmpSWT.Close();
+                        sensorWindow.NeedRestartSensorWindows = true;
+                        sensorWindow.deviceSt = SensorWindow.DeviceState.IDLE;
+                        sensorWindow.Enabled = true;          // a disabled window does not close under Mono
+                        sensorWindow.Close();
                         return;                     //Exit the function.
                     }
                 case FirmwarUpgradeState.CHECK_IF_NEED_UPGRADE:
                     {
-                        if (tmpSWT.CheckNewFirmwareFile(out FileName, EnMsgNeedUpgrade))
+                        if (sensorWindow.CheckNewFirmwareFile(out FileName, EnMsgNeedUpgrade))
                         {
                             TimerForFirmwarUpgradeSM.Interval = 100;
                             UpgradeState = FirmwarUpgradeState.START;
-                            tmpSWT.deviceSt = SensorWindow.DeviceState.FirmwareUpgrade;
+                            sensorWindow.deviceSt = SensorWindow.DeviceState.FirmwareUpgrade;
                         }
                         else
                         {
@@ -146,10 +146,10 @@ namespace SelsaRa
                     break;
                 case FirmwarUpgradeState.START:
                     {
-                        tmpSWT.Enabled = false;
-                        if (tmpSWT.CheckLinkConnectionStatus())
+                        sensorWindow.Enabled = false;
+                        if (sensorWindow.CheckLinkConnectionStatus())
                         {
-                            if (tmpSWT.StartDownloadMode())
+                            if (sensorWindow.StartDownloadMode())
                             {
                                 TimerForFirmwarUpgradeSM.Interval = 200;
                                 UpgradeState = FirmwarUpgradeState.START_BOOT;
@@ -162,7 +162,7 @@ namespace SelsaRa
                         }
                         else
                         {
-                            MessageBox.Show("Lost connection!", tmpSWT.DeviceInterfaceAddress);
+                            MessageBox.Show("Lost connection!", sensorWindow.DeviceInterfaceAddress);
                             UpgradeState = FirmwarUpgradeState.IDLE;
                         }
                     }
@@ -172,32 +172,32 @@ namespace SelsaRa
                         counter_tries++;
                         if (counter_tries > 200)
                         {
-                            MessageBox.Show("Boot mode failed", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show("Boot mode failed", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             TimerForFirmwarUpgradeSM.Interval = 1;
                             UpgradeState = FirmwarUpgradeState.IDLE;
                             counter_tries = 0;
                         }
-                        else if (!tmpSWT.CheckIfInterfacePresent())
+                        else if (!sensorWindow.CheckIfInterfacePresent())
                         {
                             UpgradeState = FirmwarUpgradeClass.FirmwarUpgradeState.START_BOOT;
                         }
                         else
                         {
-                            bool OK = tmpSWT.CheckLinkConnectionStatus() || tmpSWT.StartConnection(false);                                              
-                            if (!tmpSWT.CheckLinkConnectionStatus())
+                            bool OK = sensorWindow.CheckLinkConnectionStatus() || sensorWindow.StartConnection(false);                                              
+                            if (!sensorWindow.CheckLinkConnectionStatus())
                             {
                                 UpgradeState = FirmwarUpgradeClass.FirmwarUpgradeState.START_BOOT;
                             }
                             else
                             {
-                                bool GoodBoot = OK ? tmpSWT.CheckClassDevice() : false;         //Check that we are connected to needed device physically.
-                                if (GoodBoot && tmpSWT.DeviceMode == MainWindow.DeviceMode.BOOT)
+                                bool GoodBoot = OK ? sensorWindow.CheckClassDevice() : false;         //Check that we are connected to needed device physically.
+                                if (GoodBoot && sensorWindow.DeviceMode == MainWindow.DeviceMode.BOOT)
                                 {
                                     TimerForFirmwarUpgradeSM.Interval = 1;
                                     UpgradeState = FirmwarUpgradeState.OPEN_FIRMWARE_FILE;
                                     try
                                     {
-                                        switch (tmpSWT.DeviceClass)
+                                        switch (sensorWindow.DeviceClass)
                                         {
                                             case MainWindow.DeviceClass.UAE:
                                                 FlashStartAddress = 0x6000;
@@ -212,9 +212,9 @@ namespace SelsaRa
                                                 FlashStartAddress = 0xA000;
                                                 break;
                                         }
-                                        if (tmpSWT.DeviceClass != MainWindow.DeviceClass.WFM)
+                                        if (sensorWindow.DeviceClass != MainWindow.DeviceClass.WFM)
                                         {
-                                            if (tmpSWT.SendCommand("AA", "*", out string ANS))
+                                            if (sensorWindow.SendCommand("AA", "*", out string ANS))
                                             {
                                                 string TmpANS = ANS.Replace(" ", "").Replace("\r", "").Replace("\n", "").Substring(1);
                                                 FlashStartAddress = Convert.ToInt32(TmpANS, 16);
@@ -222,11 +222,11 @@ namespace SelsaRa
                                         }
                                     }
                                     catch { }
-                                    tmpSWT.TelnetEchoEnable(false);
+                                    sensorWindow.TelnetEchoEnable(false);
                                 }
                                 else
                                 {
-                                    MessageBox.Show("Start Boot Mode failed", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    MessageBox.Show("Start Boot Mode failed", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     TimerForFirmwarUpgradeSM.Interval = 1;
                                     UpgradeState = FirmwarUpgradeState.IDLE;
                                 }
@@ -245,7 +245,7 @@ namespace SelsaRa
                         }
                         catch
                         {
-                            MessageBox.Show("Problem reading/opening bin file for firmware upgrade.\n Check Firmware directory", tmpSWT.DeviceInterfaceAddress);
+                            MessageBox.Show("Problem reading/opening bin file for firmware upgrade.\n Check Firmware directory", sensorWindow.DeviceInterfaceAddress);
                             UpgradeState = FirmwarUpgradeState.IDLE;
                             break;
                         }
@@ -358,8 +358,8 @@ namespace SelsaRa
                     {                        
                         Cursor.Current = Cursors.WaitCursor;
                         OnLneMessages.Text = MsgToUser + "\nErasing old application ...";
-                        string CommandToSend = tmpSWT.DeviceClass == MainWindow.DeviceClass.WFM? "ES 777":"ES";
-                        tmpSWT.SendCommandLongWait(CommandToSend, "*", out string ANS);
+                        string CommandToSend = sensorWindow.DeviceClass == MainWindow.DeviceClass.WFM? "ES 777":"ES";
+                        sensorWindow.SendCommandLongWait(CommandToSend, "*", out string ANS);
 
                         TimerForFirmwarUpgradeSM.Interval = 5000;
                         UpgradeState = FirmwarUpgradeState.CHECK_ERASE;
@@ -369,7 +369,7 @@ namespace SelsaRa
                 case FirmwarUpgradeState.CHECK_ERASE:
                     {
                         string ExpectedCommandAns = "* FFFFFFFF FFFFFFFF FFFFFFFF FFFFFFFF FFFFFFFF FFFFFFFF FFFFFFFF FFFFFFFF";
-                        switch (tmpSWT.DeviceClass)
+                        switch (sensorWindow.DeviceClass)
                         {
                             case MainWindow.DeviceClass.UAE:
                                 ExpectedCommandAns = "* FFFF FFFF FFFF FFFF FFFF FFFF FFFF FFFF";
@@ -386,13 +386,13 @@ namespace SelsaRa
                         }
 
                         string CompareToFlashAdrStr = FlashStartAddress.ToString("X");
-                        if (tmpSWT.SendCommandLongWait("RF " + CompareToFlashAdrStr + " 8", ExpectedCommandAns, out string ANS))
+                        if (sensorWindow.SendCommandLongWait("RF " + CompareToFlashAdrStr + " 8", ExpectedCommandAns, out string ANS))
                         {
                             counter_tries = 0;
-                            tmpSWT.SendCommand("FA " + CompareToFlashAdrStr + " " + CompareToFlashAdrStr, "*", out string ANS2);
+                            sensorWindow.SendCommand("FA " + CompareToFlashAdrStr + " " + CompareToFlashAdrStr, "*", out string ANS2);
                             if (!ANS2.StartsWith("*"))
                             {
-                                MessageBox.Show("Failed to erase flash", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                MessageBox.Show("Failed to erase flash", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 UpgradeState = FirmwarUpgradeState.IDLE;
                                 break;
                             }
@@ -409,7 +409,7 @@ namespace SelsaRa
                             }
                             else
                             {
-                                MessageBox.Show("Failed to erase flash", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                MessageBox.Show("Failed to erase flash", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 UpgradeState = FirmwarUpgradeState.IDLE;
                                 counter_tries = 0;
                                 break;
@@ -448,26 +448,26 @@ namespace SelsaRa
                                     //When sending empty commands in upgrade process we lose connection. It is like empty commands receive as reset.
                                     //Here we do "dummy" command to same memory address. It seem buffer is cleared and we not lose connection.
                                     string CompareToFlashAdrStr = FlashAddressPointer.ToString("X");
-                                    tmpSWT.SendCommand("FA " + CompareToFlashAdrStr + " " + CompareToFlashAdrStr, "*", out string ANS);
+                                    sensorWindow.SendCommand("FA " + CompareToFlashAdrStr + " " + CompareToFlashAdrStr, "*", out string ANS);
                                     if (!ANS.StartsWith("*"))
                                     {
-                                        MessageBox.Show("Failed jump to programming address", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        MessageBox.Show("Failed jump to programming address", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                         UpgradeState = FirmwarUpgradeState.IDLE;
                                         break;
                                     }
                                 }
 
-                                if (!tmpSWT.SendCommand(CommandsStringsListForUpgrade[CommandCounter], "*", out string ANS2))
+                                if (!sensorWindow.SendCommand(CommandsStringsListForUpgrade[CommandCounter], "*", out string ANS2))
                                 {
                                     UpgradeState = FirmwarUpgradeState.IDLE;
-                                    MessageBox.Show("Failed flash write -> Adr: 0x" + FlashAddressPointer.ToString("X") + "(Reply : " + ANS2, tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    MessageBox.Show("Failed flash write -> Adr: 0x" + FlashAddressPointer.ToString("X") + "(Reply : " + ANS2, sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     break;
                                 }
                                 CommandCounter++;
                             }
                             UpgradeState = CommandCounter >= CommandsStringsListForUpgrade.Count ? FirmwarUpgradeState.JUMP_TO_APPLICATION : FirmwarUpgradeState.WRITE_FLASH;
                             TimerForFirmwarUpgradeSM.Interval = 1;
-                            if (!tmpSWT.TurboUpgradeCheckBox.Checked)       //fastest write keeps looping without timer.
+                            if (!sensorWindow.TurboUpgradeCheckBox.Checked)       //fastest write keeps looping without timer.
                             {
                                 break;
                             }
@@ -477,9 +477,9 @@ namespace SelsaRa
                 case FirmwarUpgradeState.JUMP_TO_APPLICATION:
                     {
                         OnLneMessages.Text = MsgToUser + "\nStart application ...";
-                        tmpSWT.TelnetEchoEnable(true);
+                        sensorWindow.TelnetEchoEnable(true);
                         String JumpAppCommand = "JA";
-                        switch (tmpSWT.DeviceClass)
+                        switch (sensorWindow.DeviceClass)
                         {
                             case MainWindow.DeviceClass.EA1:
                                 JumpAppCommand = "JA";
@@ -494,14 +494,14 @@ namespace SelsaRa
                                 JumpAppCommand = "RS 8";
                                 break;
                         }
-                        if (!tmpSWT.SendCommand(JumpAppCommand, "*"))
+                        if (!sensorWindow.SendCommand(JumpAppCommand, "*"))
                         {
                             UpgradeState = FirmwarUpgradeState.IDLE;
-                            MessageBox.Show("Start application problem", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show("Start application problem", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                         else
                         {
-                            tmpSWT.SensorDisconnect(false);
+                            sensorWindow.SensorDisconnect(false);
                             TimerForFirmwarUpgradeSM.Interval = 3000;
                             UpgradeState = FirmwarUpgradeState.DO_RECONNECT;
                             counter_tries = 0;
@@ -511,17 +511,17 @@ namespace SelsaRa
                 case FirmwarUpgradeState.DO_RECONNECT:
                     {
                         ProgressBarMy.Close();
-                        if (tmpSWT.StartConnection(false) == false && counter_tries < 10)
+                        if (sensorWindow.StartConnection(false) == false && counter_tries < 10)
                         {
                             counter_tries++;
                             TimerForFirmwarUpgradeSM.Interval = 500;
                             UpgradeState = FirmwarUpgradeState.DO_RECONNECT;
                         }
-                        else if (counter_tries >= 10 && !tmpSWT.CheckLinkConnectionStatus())
+                        else if (counter_tries >= 10 && !sensorWindow.CheckLinkConnectionStatus())
                         {
                             TimerForFirmwarUpgradeSM.Interval = 1;
                             UpgradeState = FirmwarUpgradeState.IDLE;
-                            MessageBox.Show("Reconnection problem", tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show("Reconnection problem", sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                         else
                         {
@@ -533,7 +533,7 @@ namespace SelsaRa
                     break;
                 case FirmwarUpgradeState.CHECK_NEW_VERSION:
                     {
-                        if (!tmpSWT.CheckConnection_HP() && counter_tries < 10)
+                        if (!sensorWindow.CheckConnection_HP() && counter_tries < 10)
                         {
                             counter_tries++;
                             TimerForFirmwarUpgradeSM.Interval = 1000;
@@ -542,15 +542,15 @@ namespace SelsaRa
                         else
                         {
                             String message1 = "Application failed to start! Please power down and restart device.";
-                            if (tmpSWT.CheckClassDevice())
+                            if (sensorWindow.CheckClassDevice())
                             {
-                                if (tmpSWT.DeviceMode == MainWindow.DeviceMode.APPLICATION)
+                                if (sensorWindow.DeviceMode == MainWindow.DeviceMode.APPLICATION)
                                 {
                                     message1 = "Upgrade Done!";
                                 }
                             }
 
-                            MessageBox.Show(message1, tmpSWT.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show(message1, sensorWindow.DeviceInterfaceAddress, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             TimerForFirmwarUpgradeSM.Interval = 1;
                             UpgradeState = FirmwarUpgradeState.IDLE;
                         }

@@ -76,7 +76,7 @@ public class GlobalFunctions
         stVal.Average = 0; stVal.Maximum = 0; stVal.Minimum = 0; stVal.STDev = 0;
         if (last_count >= 300)
         {
-            Array.Copy(val, 150, val1, 0, 150);//копируем вторую половину массива в первую
+            Array.Copy(val, 150, val1, 0, 150);//copy the second half of the array into the first
             stVal = StatisticCalculation(val1, AvrTimeOutsUs, 149, 10000);
             return true;
         }

@@ -7,20 +7,20 @@ namespace SelsaRa
     public partial class ModifyWL : Form
     {
         public StreamWriter LinkToFile;
-        private SensorWindow tmpSWT;
+        private SensorWindow sensorWindow;
         private SensorWindow.WL_ChangeType ChangeType;
         private int[] LUT_WL_UsedList_OriginalList;
 
         public ModifyWL(SensorWindow SWT, SensorWindow.WL_ChangeType CT)
         {
             InitializeComponent();
-            this.tmpSWT = SWT;
+            this.sensorWindow = SWT;
             this.ChangeType = CT;
-            this.LinkToFile = tmpSWT.SensorBufferFile;
-            MaxWL.Text = tmpSWT.currentSensor.WL_MAX.ToString();
-            MinWL.Text = tmpSWT.currentSensor.WL_MIN.ToString();
-            WaveLengthScrollBar.Minimum = tmpSWT.currentSensor.WL_MIN;
-            WaveLengthScrollBar.Maximum = tmpSWT.currentSensor.WL_MAX;
+            this.LinkToFile = sensorWindow.SensorBufferFile;
+            MaxWL.Text = sensorWindow.currentSensor.WL_MAX.ToString();
+            MinWL.Text = sensorWindow.currentSensor.WL_MIN.ToString();
+            WaveLengthScrollBar.Minimum = sensorWindow.currentSensor.WL_MIN;
+            WaveLengthScrollBar.Maximum = sensorWindow.currentSensor.WL_MAX;
             this.RemoveWantedWL_GroupBox.Enabled = false;
             this.RemoveWantedWL_GroupBox.Visible = false;
             int HW = WavelengthGroupBox.Size.Width + 2 * WavelengthGroupBox.Location.X;
@@ -48,11 +48,11 @@ namespace SelsaRa
                 LW = RemoveWantedWL_GroupBox.Size.Height + 2 * RemoveWantedWL_GroupBox.Location.Y + 30;    // +30 - not realy understood
                 Size = new System.Drawing.Size(HW, LW);
                 ListOf_WL_ListBox.Items.Clear();
-                LUT_WL_UsedList_OriginalList = new int[tmpSWT.currentSensor.WL_MaxNumber];
+                LUT_WL_UsedList_OriginalList = new int[sensorWindow.currentSensor.WL_MaxNumber];
                 int k = 0;
-                for (int i = 0; i < tmpSWT.currentSensor.WL_MaxNumber; i++)
+                for (int i = 0; i < sensorWindow.currentSensor.WL_MaxNumber; i++)
                 {
-                    string tmpL = tmpSWT.currentSensor.ListWLs[i];
+                    string tmpL = sensorWindow.currentSensor.ListWLs[i];
                     if (!tmpL.Contains("NONE"))
                     {
                         LUT_WL_UsedList_OriginalList[k++] = i;
@@ -60,7 +60,7 @@ namespace SelsaRa
                     }
                 }
             }
-            this.Text = WavelengthGroupBox.Text + " " + tmpSWT.currentSensor.Name + " (s/n:" + tmpSWT.currentSensor.SerialNumber + ")";            
+            this.Text = WavelengthGroupBox.Text + " " + sensorWindow.currentSensor.Name + " (s/n:" + sensorWindow.currentSensor.SerialNumber + ")";            
         }
 
 
@@ -92,9 +92,9 @@ namespace SelsaRa
             if (this.ChangeType == SensorWindow.WL_ChangeType.ADD)
             {
                 int i, j = 0;
-                for (i = 0; i < tmpSWT.currentSensor.WL_MaxNumber; i++)
+                for (i = 0; i < sensorWindow.currentSensor.WL_MaxNumber; i++)
 				{
-                    int WLIndex = tmpSWT.currentSensor.LUT_for_WL_index[i];
+                    int WLIndex = sensorWindow.currentSensor.LUT_for_WL_index[i];
                     int chooseIndex = i + 1;
                     if ((chooseIndex < WLIndex) || (WLIndex == 0))
                     {
@@ -103,12 +103,12 @@ namespace SelsaRa
                     }
 				}
                 cmd = "WD " + j.ToString() + " " + EditWL_TextBox.Text;
-                if (!tmpSWT.SendCommand(cmd, "*", out tmp))
+                if (!sensorWindow.SendCommand(cmd, "*", out tmp))
                 {
                     GlobalFunctions.MessagePopUp("Failed Add WaveLength: $" + cmd + "->" + tmp.Substring(1), ref LinkToFile, this.Text);
                     return;
                 }
-                if(! tmpSWT.SaveCurrentState(false))
+                if(! sensorWindow.SaveCurrentState(false))
                 {
                     GlobalFunctions.MessagePopUp("Failed Save New WaveLength", ref LinkToFile, this.Text);
                     return;
@@ -117,12 +117,12 @@ namespace SelsaRa
             else if (this.ChangeType == SensorWindow.WL_ChangeType.MODIFY)
             {
                 cmd = "WL " + EditWL_TextBox.Text;
-                if (!tmpSWT.SendCommand(cmd, "*", out tmp))
+                if (!sensorWindow.SendCommand(cmd, "*", out tmp))
                 {
                     GlobalFunctions.MessagePopUp("Failed Modify WaveLength: $" + cmd + "->" + tmp.Substring(1), ref LinkToFile, this.Text);
                     return;
                 }
-                if (!tmpSWT.SaveCurrentState(false))
+                if (!sensorWindow.SaveCurrentState(false))
                 {
                     GlobalFunctions.MessagePopUp("Failed Save Modify WaveLength", ref LinkToFile, this.Text);
                     return;
@@ -131,26 +131,26 @@ namespace SelsaRa
             else if (this.ChangeType == SensorWindow.WL_ChangeType.REMOVE)
             {
                 int j = LUT_WL_UsedList_OriginalList[ListOf_WL_ListBox.SelectedIndex] + 1;
-                if ( j == tmpSWT.currentSensor.WL_CurrentIndex )
+                if ( j == sensorWindow.currentSensor.WL_CurrentIndex )
                 {
                     int tmpj = 0;
                     if (ListOf_WL_ListBox.SelectedIndex != 0) tmpj = LUT_WL_UsedList_OriginalList[0];
                     else if (ListOf_WL_ListBox.SelectedIndex != 1) tmpj = LUT_WL_UsedList_OriginalList[1];
                     tmpj++;
                     cmd = "WI " + tmpj.ToString();
-                    if (!tmpSWT.SendCommand(cmd, "*", out tmp))
+                    if (!sensorWindow.SendCommand(cmd, "*", out tmp))
                     {
                         GlobalFunctions.MessagePopUp("Failed Remove WaveLength: $" + cmd + "->" + tmp.Substring(1), ref LinkToFile, this.Text);
                         return;
                     }
                 }
                 cmd = "WE " + j.ToString();
-                if (!tmpSWT.SendCommand(cmd, "*", out tmp))
+                if (!sensorWindow.SendCommand(cmd, "*", out tmp))
                 {
                     GlobalFunctions.MessagePopUp("Failed Remove WaveLength: $" + cmd + "->" + tmp.Substring(1), ref LinkToFile, this.Text);
                     return;
                 }
-                if (!tmpSWT.SaveCurrentState(false))
+                if (!sensorWindow.SaveCurrentState(false))
                 {
                     GlobalFunctions.MessagePopUp("Failed Save New WaveLength", ref LinkToFile, this.Text);
                     return;
@@ -163,8 +163,8 @@ namespace SelsaRa
         private void CloseModifyForm()
         {
             Close();
-            tmpSWT.ReadWavelengths();
-            tmpSWT.StartMeasurementFunc();
+            sensorWindow.ReadWavelengths();
+            sensorWindow.StartMeasurementFunc();
         }
         #region "exist Events Handler"
         private void EditWL_TextBox_TextChanged_1(object sender, EventArgs e)

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace SelsaRa
 {
-    static class _Main
+    static class Program
     {
         /// <summary>
         /// The main entry point for the application.

@@ -47,7 +47,7 @@ namespace SelsaRa
                 }
             }
             int received = ReceivedRawData.Count - before;
-            ccnt += (uint)received;
+            ReceivedBytesCount += (uint)received;
             max_buff = Math.Max(max_buff, ReceivedRawData.Count);
             TimeWithoutData = (received > 0 || !binary) ? 0 : TimeWithoutData + CS_ModeTickMs;
 
@@ -68,10 +68,10 @@ namespace SelsaRa
             double sinceUpdate = now.Subtract(UpdateLabel).TotalMilliseconds;
             if (sinceUpdate >= StatisticUdateTimeMs)
             {
-                ReceiveLabel.Text = (ccnt * 1000.0 / sinceUpdate).ToString("0") + "B/s max:" + max_buff.ToString();
+                ReceiveLabel.Text = (ReceivedBytesCount * 1000.0 / sinceUpdate).ToString("0") + "B/s max:" + max_buff.ToString();
                 CloseSocketButton.BringToFront();               // the growing label must not cover the buttons under it
                 BLACK_HOLE_button.BringToFront();
-                ccnt = 0;
+                ReceivedBytesCount = 0;
                 UpdateLabel = now;
             }
             CS_mode_label.Text = "CS" + ((int)currentSensor.CS_Mode).ToString();

@@ -87,7 +87,7 @@ namespace SelsaRa
         private System.Windows.Forms.ComboBox ThresholdComboBox;
         private System.Windows.Forms.Label CommandTexLabel;
         private System.Windows.Forms.Button ResetButton;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button TestCommandButton;
         private System.Windows.Forms.Label label2;
         private System.Windows.Forms.ToolStripMenuItem MyAboutMenu;
         private System.Windows.Forms.ToolStripMenuItem OpenUserManual;
@@ -104,9 +104,9 @@ namespace SelsaRa
         private System.Windows.Forms.Button StartCS_mode2_Button;
         public System.Windows.Forms.CheckBox TurboUpgradeCheckBox;
         private System.Windows.Forms.Label CountMissPulseLabel;
-        private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button StartCS_mode4_Button;
         private System.Windows.Forms.Label CS_mode_label;
-        private System.Windows.Forms.Button button4;
+        private System.Windows.Forms.Button StartCS_mode6_Button;
         public System.Windows.Forms.CheckBox AllPointsCheckBox;
         private System.Windows.Forms.Label ReceiveLabel;
         private System.Windows.Forms.Button BLACK_HOLE_button;
@@ -151,7 +151,7 @@ namespace SelsaRa
         private Label OnLneTestSpeedMessage;
 
         private DateTime tmpStamp;
-        private int k =0;
+        private int id =0;
         #region Windows Form Designer generated code
         protected override void Dispose(bool disposing)
         {

@@ -194,18 +194,18 @@ namespace SelsaRa
             switch (currentSensor.ExtraMode)
             {
                 case GlobalFunctions.SpecialMode.LOW_FREQ_POWER:
-                    StringL = 6;
+                    DisplayDigits = 6;
                     break;
                 case GlobalFunctions.SpecialMode.WFM_Mode:
-                    if ((Val >= 100000) || ((StringL == 3) && (Val >= 95000))) StringL = 3;
-                    else if ((Val >= 10000) || ((StringL == 4) && (Val >= 9500))) StringL = 4;
-                    else                                                          StringL = 5;
+                    if ((Val >= 100000) || ((DisplayDigits == 3) && (Val >= 95000))) DisplayDigits = 3;
+                    else if ((Val >= 10000) || ((DisplayDigits == 4) && (Val >= 9500))) DisplayDigits = 4;
+                    else                                                          DisplayDigits = 5;
                     break;
                 case GlobalFunctions.SpecialMode.REGULAR:
-                    StringL = 3;
+                    DisplayDigits = 3;
                     break;
                 default:
-                    StringL = 3;
+                    DisplayDigits = 3;
                     break;
             }
             DateTime now = DateTime.Now;
@@ -214,7 +214,7 @@ namespace SelsaRa
             {
                 MeasuringOldTime = now;
                 
-                MeasurementValueLabel.Text = GlobalFunctions.EngineeringFormat(Val, ExponentFactor, StringL) + GlobalFunctions.CurrentUnitsSuffix(currentSensor.CurrentUnit);
+                MeasurementValueLabel.Text = GlobalFunctions.EngineeringFormat(Val, ExponentFactor, DisplayDigits) + GlobalFunctions.CurrentUnitsSuffix(currentSensor.CurrentUnit);
             }
             if (StatisticEn == false) return;
             GlobalFunctions.StatisticStruct StatisticPrintOfchosenTime;
@@ -320,7 +320,7 @@ namespace SelsaRa
                     if (SensorBufferFile != null)
                     { SensorBufferFile.Write(GlobalFunctions.DateTimeString() + "Try Reconnect"); }
                     MeasurementTimerAct(false, 0);
-                    tmpDS = deviceSt;
+                    StateBeforeReconnect = deviceSt;
                     ConnectState = RenewConnectiontSate.TryAutoReconnect;
                     InformationPopMessageStart("Connection problem,\ntry reconnect", true);
                     MeasurementTimerAct(true, LongInterval);
@@ -382,7 +382,7 @@ namespace SelsaRa
                         if (ReadSensorProperty())
                         {
                             ConnectState = RenewConnectiontSate.ConnectionEnable;
-                            if (tmpDS == DeviceState.Measurement)
+                            if (StateBeforeReconnect == DeviceState.Measurement)
                             {
                                 StartMeasurementFunc();
                             }
@@ -701,14 +701,14 @@ namespace SelsaRa
             string SendStr = "";
             try
             {
-                Boolean IsPyroThermalFlag = false;
-                double TriggerLvl_dBm = 0;
-                double ADC_OutOfRange_dBm = 0;
-                double Temperature_dBm = 0;
-                double ADC_Value_dBm = 0;
-                double StartFreq_dBm = 0;
-                double StartRaw_dBm = 0;
-                double RamTemperature_dBm = 0;
+                Boolean ReadingValid = false;
+                double TriggerLvl = 0;
+                double ADC_OutOfRange = 0;
+                double Temperature = 0;
+                double ADC_Value = 0;
+                double StartFreq = 0;
+                double StartRaw = 0;
+                double RamTemperature = 0;
                 
                 
                 if (currentSensor.Type == SensorType.WM)
@@ -716,34 +716,34 @@ namespace SelsaRa
                     bool isOor = false;
                     try
                     {
-                        string[] OSMP_STR;
-                        OSMP_STR = ANS.Substring(1).Split(' ');
-                        int OSMP_STR_len = OSMP_STR.Length - 1;
-                        if (OSMP_STR_len >= 4)
+                        string[] ReplyWords;
+                        ReplyWords = ANS.Substring(1).Split(' ');
+                        int LastWordIndex = ReplyWords.Length - 1;
+                        if (LastWordIndex >= 4)
                         {
                             try
                             {
-                                T_IN_Current = Convert.ToDouble(OSMP_STR[0]);
-                                T_OUT_Current = Convert.ToDouble(OSMP_STR[1]);
-                                FLOW_Current = Convert.ToDouble(OSMP_STR[2]);
-                                SendStr = OSMP_STR[3];
+                                T_IN_Current = Convert.ToDouble(ReplyWords[0]);
+                                T_OUT_Current = Convert.ToDouble(ReplyWords[1]);
+                                FLOW_Current = Convert.ToDouble(ReplyWords[2]);
+                                SendStr = ReplyWords[3];
                                 isOor = SendStr.Contains("OVER");
                                 CurentVal = (isOor)?0:Convert.ToDouble(SendStr);
-                                TriggerLvl_dBm = Convert.ToDouble(OSMP_STR[4]);
-                                StartFreq_dBm = Convert.ToDouble(OSMP_STR[5]);
-                                Temperature_dBm = Convert.ToDouble(OSMP_STR[6]);
-                                ADC_OutOfRange_dBm = Convert.ToDouble(OSMP_STR[7]);
-                                ADC_Value_dBm = Convert.ToDouble(OSMP_STR[8]);
-                                StartRaw_dBm = Convert.ToDouble(OSMP_STR[9]);
+                                TriggerLvl = Convert.ToDouble(ReplyWords[4]);
+                                StartFreq = Convert.ToDouble(ReplyWords[5]);
+                                Temperature = Convert.ToDouble(ReplyWords[6]);
+                                ADC_OutOfRange = Convert.ToDouble(ReplyWords[7]);
+                                ADC_Value = Convert.ToDouble(ReplyWords[8]);
+                                StartRaw = Convert.ToDouble(ReplyWords[9]);
                                 if (DeviceVersion > 1.03)
-                                    RamTemperature_dBm = Convert.ToDouble(OSMP_STR[OSMP_STR_len - 1]);
+                                    RamTemperature = Convert.ToDouble(ReplyWords[LastWordIndex - 1]);
                             }
                             catch
                             {
 
                             }
-                            IsPyroThermalFlag = ((OSMP_STR[OSMP_STR_len].Contains("1")) ? true : false);
-                            if (IsPyroThermalFlag ==false) return;
+                            ReadingValid = ((ReplyWords[LastWordIndex].Contains("1")) ? true : false);
+                            if (ReadingValid ==false) return;
                             AdditionalData1.Text = T_IN_Current.ToString("0.00°C");
                             AdditionalData2.Text = T_OUT_Current.ToString("0.00°C");
                             AdditionalData3.Text = FLOW_Current.ToString("0.00 l/m");
@@ -805,16 +805,16 @@ namespace SelsaRa
                     {
                         DebugDataFileCSV.WriteLine(TimeFromStart.ToString("0.000") + "," +
                                                    CurentVal.ToString("0.00000E0") + "," +
-                                                   TriggerLvl_dBm.ToString("0.000") + "," +
+                                                   TriggerLvl.ToString("0.000") + "," +
                                                    T_IN_Current.ToString("0.000") + "," +
                                                    T_OUT_Current.ToString("0.000") + "," +
-                                                   StartFreq_dBm.ToString("0.000") + "," +
+                                                   StartFreq.ToString("0.000") + "," +
                                                    FLOW_Current.ToString("0.000") + "," +
-                                                   ADC_OutOfRange_dBm.ToString("0.000") + "," +
-                                                   StartRaw_dBm.ToString("0") + "," +
-                                                   Temperature_dBm.ToString("0") + "," +
-                                                   ADC_Value_dBm.ToString("0.000") + "," +
-                                                   RamTemperature_dBm.ToString("0.0000"));
+                                                   ADC_OutOfRange.ToString("0.000") + "," +
+                                                   StartRaw.ToString("0") + "," +
+                                                   Temperature.ToString("0") + "," +
+                                                   ADC_Value.ToString("0.000") + "," +
+                                                   RamTemperature.ToString("0.0000"));
                     }
                     else
                     {

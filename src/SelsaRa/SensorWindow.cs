@@ -37,8 +37,8 @@ namespace SelsaRa
 
         public int Id
         {
-            get { return k; }
-            set { k = value; }
+            get { return id; }
+            set { id = value; }
         }
 
         public Sensor currentSensor = new Sensor();
@@ -89,9 +89,9 @@ namespace SelsaRa
         Timer TimerFileFlush = new Timer();
         DateTime StatisticOldTime = DateTime.Now;
         DateTime MeasuringOldTime = DateTime.Now;
-        int StringL = 3;
+        int DisplayDigits = 3;
         bool InformationPopMessageAct = false;
-        DeviceState tmpDS = DeviceState.IDLE;
+        DeviceState StateBeforeReconnect = DeviceState.IDLE;
         DateTime TimeStampForFreq = new DateTime(0);
         int TicksWithoutPulses = 2;
         int TurboModeCounter = 0;
@@ -110,7 +110,7 @@ namespace SelsaRa
         uint oldIndex = 0;
         ulong dTimeFreqCalc = 0;
         uint dPulsesFreqCalc = 0;
-        uint ccnt = 0;
+        uint ReceivedBytesCount = 0;
         DateTime TimeOld = DateTime.Now;
         DateTime UpdateLabel = DateTime.Now;
         int MaxPoinInSecond = 200;

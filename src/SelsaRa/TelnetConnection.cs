@@ -14,14 +14,14 @@ namespace SelsaRa
     {
         public TcpClient tcpSocket;
         public StreamWriter TelnetLogFile=null;
-        SensorWindow tmpSWT;
+        SensorWindow sensorWindow;
         private const int TimeForWaitReplayMs=6000;
         private bool TelnetLogFileEn=false;
 
         public TelnetConnection(string Hostname, int Port, out bool OK, SensorWindow SWT)
         {
             TelnetLogFileEn=GlobalFunctions.DebugModeEn ? true : false;
-            tmpSWT = SWT;
+            sensorWindow = SWT;
             TelnetLogFile = null;
             try
             {
@@ -195,7 +195,7 @@ namespace SelsaRa
                         }
                     case WaitReplyState.WaitEchoCMD:
                         {
-                            if (tmpSWT.TelnetEchoEnFlag)         //The echo of commands from device is enabled.
+                            if (sensorWindow.TelnetEchoEnFlag)         //The echo of commands from device is enabled.
                             {                                                      //Wait echo of command.
                                 if (ultimateReplay.Contains(inCMD))
                                 {

@@ -17,16 +17,16 @@ namespace SelsaRa
             ERROR
         }
         public StreamWriter LinkToFile;
-        private SensorWindow tmpSWT;
+        private SensorWindow sensorWindow;
         private ZeroingState ZeroingSt;
         private Timer TimerZeroingState = new System.Windows.Forms.Timer();
-        private int tim;
+        private int elapsedSeconds;
 
         public ZeroingForm(SensorWindow SWT)
         {
             this.InitializeComponent();
-            this.tmpSWT = SWT;
-            this.LinkToFile = this.tmpSWT.SensorBufferFile;
+            this.sensorWindow = SWT;
+            this.LinkToFile = this.sensorWindow.SensorBufferFile;
 
             this.ZeroingStatusLabel.Visible = false;
             this.SaveZeroingButton.Enabled = false;
@@ -36,17 +36,17 @@ namespace SelsaRa
             this.ZeroingSt = ZeroingState.IDLE;
 
             this.ControlBox = false;
-            this.Text = "Zeroing Instrument -  " + tmpSWT.currentSensor.Name + " (s/n:" + tmpSWT.currentSensor.SerialNumber + ")";
+            this.Text = "Zeroing Instrument -  " + sensorWindow.currentSensor.Name + " (s/n:" + sensorWindow.currentSensor.SerialNumber + ")";
         }
         private void CloseZeroingForm()
         {
             this.TimerZeroingState.Stop();
             this.Close();
-            this.tmpSWT.CheckEnergyPowerState();
+            this.sensorWindow.CheckEnergyPowerState();
             // go back to measuring
-            this.tmpSWT.StartMeasurementFunc();
+            this.sensorWindow.StartMeasurementFunc();
 
-            this.tmpSWT.Zeroing_ToolStripMenuItem.Enabled = true;
+            this.sensorWindow.Zeroing_ToolStripMenuItem.Enabled = true;
         }
         private void ExitZeroingButton_Click(object sender, EventArgs e)
         {
@@ -73,7 +73,7 @@ namespace SelsaRa
 
                 case ZeroingState.ABORT:
                     cmd = "ZA";
-                    bool bCom = this.tmpSWT.SendCommand(cmd, "*", out rep);
+                    bool bCom = this.sensorWindow.SendCommand(cmd, "*", out rep);
 
                     if (!bCom)
                     {
@@ -87,9 +87,9 @@ namespace SelsaRa
                     return;
 
                 case ZeroingState.START:
-                    if (this.tmpSWT.currentSensor.Type != SensorWindow.SensorType.PY)
+                    if (this.sensorWindow.currentSensor.Type != SensorWindow.SensorType.PY)
                     {
-                        if (!this.tmpSWT.SendCommand("HS 4", "*", out rep))
+                        if (!this.sensorWindow.SendCommand("HS 4", "*", out rep))
                         {
                             GlobalFunctions.MessagePopUp("Failed start measuring mode: $HS 4->" + rep.Substring(1), ref this.LinkToFile, this.Text);
                             this.ZeroingSt = ZeroingState.ERROR;
@@ -98,7 +98,7 @@ namespace SelsaRa
                     }
                     // start zeroing
                     cmd = "ZE";
-                    if (!this.tmpSWT.SendCommand(cmd, "*", out rep))
+                    if (!this.sensorWindow.SendCommand(cmd, "*", out rep))
                     {
                         GlobalFunctions.MessagePopUp("Failed to start zeroing: $" + cmd + "->" + rep.Substring(1), ref this.LinkToFile, this.Text);
                         this.ZeroingSt = ZeroingState.ERROR;
@@ -113,14 +113,14 @@ namespace SelsaRa
 
                         this.TimerLabel.Visible = true;
                         this.TimerLabelMes.Visible = true;
-                        this.tim = 0;
-                        this.TimerLabel.Text = this.tim.ToString();
+                        this.elapsedSeconds = 0;
+                        this.TimerLabel.Text = this.elapsedSeconds.ToString();
                     }
                     break;
 
                 case ZeroingState.PROCESSING:
                     cmd = "ZQ";
-                    if (!this.tmpSWT.SendCommand(cmd, "*ZEROING", out rep))
+                    if (!this.sensorWindow.SendCommand(cmd, "*ZEROING", out rep))
                     {
                         GlobalFunctions.MessagePopUp("Failed zeroing: $" + cmd + "->" + rep.Substring(1), ref this.LinkToFile, this.Text);
                         this.ZeroingSt = ZeroingState.ERROR;
@@ -142,8 +142,8 @@ namespace SelsaRa
                                 this.ZeroingSt = ZeroingState.END;
                             }
                             // update timer value
-                            this.tim++;
-                            this.TimerLabel.Text = this.tim.ToString("00");
+                            this.elapsedSeconds++;
+                            this.TimerLabel.Text = this.elapsedSeconds.ToString("00");
                         }
                     }
                     break;
@@ -182,7 +182,7 @@ namespace SelsaRa
         {
             String tmpCMD = "ZS";
             String rep;
-            if (!tmpSWT.SendCommand(tmpCMD, "*SAVED", out rep))
+            if (!sensorWindow.SendCommand(tmpCMD, "*SAVED", out rep))
             {
                 GlobalFunctions.MessagePopUp("Failed to save zeroing: $" + tmpCMD + "->" + rep.Substring(1), ref this.LinkToFile, this.Text);
             }

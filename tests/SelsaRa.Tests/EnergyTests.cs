@@ -80,7 +80,7 @@ namespace SelsaRa.Tests
             {
                 GlobalFunctions.DebugModeEn = true;
                 SensorWindow sw = t.Open(t.StartSimulator("EA", "PY"));
-                TestSupport.Click(sw, "button2");           // CS4
+                TestSupport.Click(sw, "StartCS_mode4_Button");
                 TestSupport.Pump(2000);
                 sw.Close();
                 TestSupport.Pump(100);
