@@ -423,8 +423,8 @@ namespace SelsaRa
                         {
                             CommandCounterForProgressBar++;
                             int FlashAddressPointer = FlashStartAddress;
-                            double NumberOfCommands = (double)CommandsStringsListForUpgrade.Count - (double)counter_empty_commands;
-                            double WriteFlashPercentage = (double)CommandCounterForProgressBar / (double)(NumberOfCommands);
+                            double NumberOfCommands = CommandsStringsListForUpgrade.Count - counter_empty_commands;
+                            double WriteFlashPercentage = CommandCounterForProgressBar / NumberOfCommands;
                             OnLneMessages.Text = MsgToUser + "\nProgramming ...\n" + (100.0 * WriteFlashPercentage).ToString("0") + "%";
 
                             //Empty command ignore --> Do mem skip

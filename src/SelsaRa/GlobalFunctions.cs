@@ -316,21 +316,21 @@ public class GlobalFunctions
         if (AvrTimeOutsUs == 0)
             AvrTimeOutsUs = 1;
         double NumberOfAvrOutsToCount=(int)(TimeForCalcMs*1000.0)/AvrTimeOutsUs;
-        if (NumberOfAvrOutsToCount > 40000 || NumberOfAvrOutsToCount == 0)
+        if (NumberOfAvrOutsToCount > SensorWindow.MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY || NumberOfAvrOutsToCount == 0)
         {
-            NumberOfAvrOutsToCount = 40000;
+            NumberOfAvrOutsToCount = SensorWindow.MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY;
         }
         
         double Average = 0;
         double STDev = 0;
         int val_count = 0;
         int TimeForCalculation = (int)NumberOfAvrOutsToCount;
-        double[] TmpVal = new double[40000];            
+        double[] TmpVal = new double[SensorWindow.MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY];            
 
         for (int i = 0; i < TimeForCalculation; i++)
         {
             if (last_count < i)
-                last_count += 40000;
+                last_count += SensorWindow.MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY;
 
             if (val[last_count - i] != 0)
             {

@@ -137,8 +137,8 @@ namespace SelsaRa
                 StopTime = GlobalFunctions.DateTimeString();
                 log = ANS;
               
-                TimeOutUs = Convert.ToInt32(StatisticUdateTimeMs * DateTime.Now.Subtract(tsps).TotalMilliseconds);
-                TimeoutTextLabel.Text = (TimeOutUs / StatisticUdateTimeMs).ToString("0");
+                TimeOutUs = Convert.ToInt32(1000.0 * DateTime.Now.Subtract(tsps).TotalMilliseconds);
+                TimeoutTextLabel.Text = (TimeOutUs / 1000.0).ToString("0");
                 CommandTexLabel.Text = comm.Replace("\r","") + "->" + ANS;
             }
             else
@@ -172,7 +172,7 @@ namespace SelsaRa
            
                 }
                 StopTime = GlobalFunctions.DateTimeString();
-                TimeoutTextLabel.Text = (TimeOutUs / StatisticUdateTimeMs).ToString("0");
+                TimeoutTextLabel.Text = (TimeOutUs / 1000.0).ToString("0");
                 CommandTexLabel.Text = comSend + "->" + ANS;
                 if (ERROR == CommandError.AllOk && ReplyExpected != "")
                 {
@@ -703,7 +703,7 @@ namespace SelsaRa
         private void SetupDeviceToolStripMenuItem_Click(object sender, EventArgs e)
         {
    
-            bool StartMeasFlag = (deviceSt == DeviceState.Measurement) ? true : false;
+            bool StartMeasFlag = deviceSt == DeviceState.Measurement;
             if (StartMeasFlag)
             {
                 StopMeasurementFunc();
@@ -826,7 +826,7 @@ namespace SelsaRa
             else
             {
                 WaitChangesEnd();
-                StatisticTimeChoiceComboBox.Enabled = (currentSensor.Type == SensorType.PY) ? true : false;
+                StatisticTimeChoiceComboBox.Enabled = currentSensor.Type == SensorType.PY;
                 AdditionalData1.Visible = true;
                 AdditionalData1.Text ="";
                 SetMeasurementValueButton.Text = "Power";
@@ -912,7 +912,7 @@ namespace SelsaRa
                 case  GlobalFunctions.MeasurementUnit.POWER:
                     if (currentSensor.Type == SensorType.PD)
                     {
-                       bool choice = (currentSensor.ExtraMode == GlobalFunctions.SpecialMode.LOW_FREQ_POWER) ? false : true;
+                       bool choice = currentSensor.ExtraMode != GlobalFunctions.SpecialMode.LOW_FREQ_POWER;
                        if (LowFreqPowerMode(choice))
                        {
                             SetPower();

@@ -323,7 +323,7 @@ namespace SelsaRa
             if (SendCommand(sendText,""))
             {
                 EchoButton.Text = act ? "Echo Off" : "Echo On";
-                TelnetEchoEnFlag = (act ? 1 : 0) != 0;
+                TelnetEchoEnFlag = act;
             }
         }
 
@@ -350,7 +350,7 @@ namespace SelsaRa
             int chg=0;
             while (!SendCommand("HP", "*", false))
             {
-                if (chg++ > START_FREQ_CODE)
+                if (chg++ > 10)
                 {
                     SendCommand("HP", "*", true);
                     return;
@@ -393,7 +393,7 @@ namespace SelsaRa
         private bool ReadPulseWidth()
         {
             string s;            
-            string[] a = new string[START_FREQ_CODE];
+            string[] a = new string[10];
             int i = 1;
 
             currentSensor.AUTO_RangeEn = false;
@@ -448,7 +448,7 @@ namespace SelsaRa
         private void TestSpeedButton_Click(object sender, EventArgs e)
         {
             TestSpeedButton.Text = TestSpeedFlag ? "Test Speed Stop" : "Test Speed Start";
-            TestSpeedFlag = (TestSpeedFlag ? 0 : 1) != 0;
+            TestSpeedFlag = !TestSpeedFlag;
             TestSpeedProc();
         }
 
@@ -512,7 +512,7 @@ namespace SelsaRa
                             if ((dtEnd != dtStart)&&(numOfChar > 0))
                             {
                                 double deltatime = dtEnd.Subtract(dtStart).TotalMilliseconds;
-                                double comSpeed = numOfChar * StatisticUdateTimeMs / deltatime;
+                                double comSpeed = numOfChar * 1000.0 / deltatime;
                                 OnLneTestSpeedMessage.Text = comSpeed.ToString("0.00000");
                             }
                             numOfChar = 0;

@@ -236,7 +236,7 @@ namespace SelsaRa
                 Boolean err=false;
                 try { ForSTDevNumOfSamples = 1000*Convert.ToInt32(StatisticTimeChoiceComboBox.Text);}
                 catch { err=true; }
-                if((ForSTDevNumOfSamples < 1000)||(ForSTDevNumOfSamples >(int)(3600.0e3)))
+                if((ForSTDevNumOfSamples < 1000)||(ForSTDevNumOfSamples > 3600000))
                 {
                     err=true;
                 }
@@ -261,7 +261,7 @@ namespace SelsaRa
                 TempStr = GlobalFunctions.EngineeringFormat(StatisticPrintOfchosenTime.Minimum, ExponentFactor);
                 MinimumPrintLabel.Text = TempStr + GlobalFunctions.CurrentUnitsSuffix(currentSensor.CurrentUnit);
             }
-            StatisticArrayPointer = StatisticArrayPointer < 39999 ? StatisticArrayPointer + 1 : 0;
+            StatisticArrayPointer = StatisticArrayPointer < MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY - 1 ? StatisticArrayPointer + 1 : 0;
         }
         //======================================================================
 
@@ -530,7 +530,7 @@ namespace SelsaRa
                     Command_ANS = "SE";
                     SendCommand(Command_ANS, "*", out ANS);
                     DateTime now = DateTime.Now;
-                    double TimeOutUs = StatisticUdateTimeMs * Convert.ToDouble(now.Subtract(oldTimeStamp).TotalMilliseconds);
+                    double TimeOutUs = 1000.0 * now.Subtract(oldTimeStamp).TotalMilliseconds;
                     oldTimeStamp = now;
                     PrepareAndPrintData(ANS, (int)TimeOutUs, true);
                     timer_EnergyReset = 0;
@@ -742,7 +742,7 @@ namespace SelsaRa
                             {
 
                             }
-                            ReadingValid = ((ReplyWords[LastWordIndex].Contains("1")) ? true : false);
+                            ReadingValid = ReplyWords[LastWordIndex].Contains("1");
                             if (ReadingValid ==false) return;
                             AdditionalData1.Text = T_IN_Current.ToString("0.00°C");
                             AdditionalData2.Text = T_OUT_Current.ToString("0.00°C");

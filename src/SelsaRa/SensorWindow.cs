@@ -65,8 +65,8 @@ namespace SelsaRa
 
         #region Measurement variables
         //Statistic Variables
-        double[] StatisticCurrentValueArray = new double[40000];
-        long[] StatisticTime_us_StepsArray = new long[40000];
+        double[] StatisticCurrentValueArray = new double[MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY];
+        long[] StatisticTime_us_StepsArray = new long[MAXIMUM_LENGTH_FOR_STATISTIC_ARRAY];
 
         int StatisticArrayPointer = 0;
 
@@ -321,7 +321,7 @@ namespace SelsaRa
                     }
 
                     OpenUserManual.Visible = true;
-                    OpenChartButton.Enabled = GraphsChartOpenned ? false : true;
+                    OpenChartButton.Enabled = !GraphsChartOpenned;
 
 
                     if (GraphsChartOpenned)
@@ -458,7 +458,7 @@ namespace SelsaRa
 
         public bool ApplicationModeAndSensorPresentQuery()
         {
-            return (((this.DeviceMode == MainWindow.DeviceMode.APPLICATION) && (this.currentSensor.Type != SensorType.NO_HEAD)) ? true : false);
+            return (this.DeviceMode == MainWindow.DeviceMode.APPLICATION) && (this.currentSensor.Type != SensorType.NO_HEAD);
         }
 
         public bool CheckLinkConnectionStatus()
@@ -622,7 +622,7 @@ namespace SelsaRa
                     }
                 }
 
-                WavelengthBox.Visible = (WavelengthsChoiceComboBox.Items.Count == 0) ? false : true;
+                WavelengthBox.Visible = WavelengthsChoiceComboBox.Items.Count != 0;
                 if (WavelengthsChoiceComboBox.Items.Count != currentSensor.WL_LastIndex + CountVisibleWLs)
                 {
                     return false;
@@ -658,7 +658,7 @@ namespace SelsaRa
         private bool ReadRanges()
         {
             string curData;
-            string[] resultArray = new string[START_FREQ_CODE];
+            string[] resultArray = new string[10];
             int pos = 0;
             currentSensor.AUTO_RangeEn = false;
             this.RangeChoice.SelectedIndexChanged -= new System.EventHandler(ChangeRangeEvent);
@@ -666,7 +666,7 @@ namespace SelsaRa
                 return false;
             try
             {
-                currentSensor.AUTO_RangeEn = curData.Contains("AUTO") ? true : false;
+                currentSensor.AUTO_RangeEn = curData.Contains("AUTO");
 
                 int index = curData.IndexOf('*');
                 curData = curData.Substring(index + 1);
@@ -676,7 +676,7 @@ namespace SelsaRa
                 ind = curData.IndexOf(' ');
                 if (ind > 0)
                 {
-                    start_pos = (currentSensor.AUTO_RangeEn) ? ((int)-1) : ((int)0);
+                    start_pos = (currentSensor.AUTO_RangeEn) ? -1 : 0;
                     pos = -start_pos + Convert.ToInt32(curData.Substring(0, ind).Trim());
                     curData = curData.Substring(ind + 1);
 
@@ -882,8 +882,7 @@ namespace SelsaRa
 
                 Byte[] HdataByte = BitConverter.GetBytes(Convert.ToUInt64(HeadChannelFlag, 16));
                 int Channel = HdataByte[0] + (HdataByte[1] << 8) + (HdataByte[2] << 16);
-                byte one = 1;
-                int energyEnable = one << 1;
+                int energyEnable = 1 << 1;
                 if ((Channel & energyEnable) == energyEnable)
                 {
                     this.SetMeasurementValueButton.Visible = true;

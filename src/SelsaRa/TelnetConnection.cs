@@ -20,7 +20,7 @@ namespace SelsaRa
 
         public TelnetConnection(string Hostname, int Port, out bool OK, SensorWindow SWT)
         {
-            TelnetLogFileEn=GlobalFunctions.DebugModeEn ? true : false;
+            TelnetLogFileEn=GlobalFunctions.DebugModeEn;
             sensorWindow = SWT;
             TelnetLogFile = null;
             try
@@ -360,7 +360,7 @@ namespace SelsaRa
                 {
                     case -1:
                         continue;                               //Read all available single cherecter only
-                    case 255:   //IAC - Sign that next characters is not TXT symbols.  Call Verbs are all symbols that comes with IAC command.
+                    case (int)Verbs.IAC:   //Sign that next characters is not TXT symbols.  Call Verbs are all symbols that comes with IAC command.
                         {
                             cmdByte = tcpSocket.GetStream().ReadByte();
                             if (cmdByte == -1)
@@ -369,15 +369,15 @@ namespace SelsaRa
                             }
                             switch (cmdByte)
                             {
-                                case 255:                           //The next is 0xff symbol then harwer is not IAC.
+                                case (int)Verbs.IAC:                //The next is 0xff symbol then harwer is not IAC.
                                 {
                                     sb.Append((char)cmdByte); 
                                     break;
                                 }
-                                case 251:	//WILL             //Standart telnet protocol request. Most use 0xfd and 0xfe so we use it also.
-                                case 252:	//WONT 
-                                case 253:   //DO (253 – 0xFD)
-                                case 254:   //DONT
+                                case (int)Verbs.WILL:             //Standart telnet protocol request. Most use 0xfd and 0xfe so we use it also.
+                                case (int)Verbs.WONT:
+                                case (int)Verbs.DO:
+                                case (int)Verbs.DONT:
                                 {
                                     int optionByte = tcpSocket.GetStream().ReadByte();
                                     if (optionByte == -1)
