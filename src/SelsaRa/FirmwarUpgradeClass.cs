@@ -260,11 +260,11 @@ namespace SelsaRa
                         //Number of bytes in command.
                         int InBinSizeOfCommand = InSwordsSizeOfCommand / (BinMethod ? 1 : 2);
 
-                        int BinMethodRatio_x2 = BinMethod ? 2 : 4;
+                        int ChecksumSize = BinMethod ? 2 : 4;
 
                         //Total number of bytes in command (including prefix and checksum)
 
-                        int TotalInBinSizeOfCommand = PrefixOfCommand.Length + InSwordsSizeOfCommand + BinMethodRatio_x2;
+                        int TotalInBinSizeOfCommand = PrefixOfCommand.Length + InSwordsSizeOfCommand + ChecksumSize;
 
                         for (int i = 0; i < file_length; i++)
                         {

@@ -11,7 +11,6 @@ using ZedGraph;
 using System.ComponentModel;
 using System.Diagnostics;
 
-using SelsaRa;
 using static SelsaRa.GlobalFunctions;
 
 namespace SelsaRa

@@ -323,7 +323,7 @@ namespace SelsaRa
         //WE Use this function to check connection from time to time.
         private bool CHECK_CONNECTION()
         {
-            bool part1 = MySocket.Blocking;
+            bool wasBlocking = MySocket.Blocking;
             try
             {
                 byte[] tmp = new byte[1];
@@ -341,7 +341,7 @@ namespace SelsaRa
             }
             finally
             {
-                MySocket.Blocking = part1;
+                MySocket.Blocking = wasBlocking;
             }
         }
 

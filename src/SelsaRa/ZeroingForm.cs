@@ -180,11 +180,11 @@ namespace SelsaRa
         }
         private void SaveZeroingButton_Click(object sender, EventArgs e)
         {
-            String tmpCMD = "ZS";
+            String cmd = "ZS";
             String rep;
-            if (!sensorWindow.SendCommand(tmpCMD, "*SAVED", out rep))
+            if (!sensorWindow.SendCommand(cmd, "*SAVED", out rep))
             {
-                GlobalFunctions.MessagePopUp("Failed to save zeroing: $" + tmpCMD + "->" + rep.Substring(1), ref this.LinkToFile, this.Text);
+                GlobalFunctions.MessagePopUp("Failed to save zeroing: $" + cmd + "->" + rep.Substring(1), ref this.LinkToFile, this.Text);
             }
             else
             {
